@@ -1,0 +1,12 @@
+using System;
+namespace cyvaRa.Admin.Page
+{
+    public class BuildSchedule : System.Web.UI.Page
+    {
+	    protected void Page_Load(object sender, EventArgs e)
+		{
+			
+		}
+
+    }
+}

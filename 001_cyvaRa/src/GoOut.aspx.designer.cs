@@ -1,0 +1,9 @@
+namespace cyvaRa
+{
+    public partial class GoOut
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlHead Head1;
+
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,11 @@
+namespace cyvaRa.Install
+{
+    public partial class Site1
+    {
+        protected global::System.Web.UI.WebControls.ContentPlaceHolder head;
+
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+
+        protected global::System.Web.UI.WebControls.ContentPlaceHolder ContentPlaceHolder1;
+    }
+}
