@@ -65,7 +65,7 @@ namespace cyvaRa.Core
                 var entity = db.yy_News_Type.FirstOrDefault(a => a.ID == typeID);
                 if (entity != null)
                 {
-                    string _typeID = "," + Common.ToDynamic(typeID) + ",";
+                    string _typeID = "," + typeID + ",";
                     if (db.yy_News.Where(a => a.TypeIDs.Contains(_typeID) == true).Select(a => 1).Count() > 0) { result = "该分类下含有新闻，不能删除！"; return; }
                     db.DeleteObject(entity);
                     db.SaveChanges();

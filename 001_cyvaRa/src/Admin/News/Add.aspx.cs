@@ -8,7 +8,7 @@ using cyvaRa.Core;
 
 namespace cyvaRa.Admin.News
 {
-    public partial class Add : Page
+    public partial class Add : System.Web.UI.Page
     {
 
 
