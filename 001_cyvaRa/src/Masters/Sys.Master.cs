@@ -10,7 +10,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Collections.Generic;
 using cyvaRa.Core;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 
 namespace cyvaRa.Masters
 {

@@ -4,7 +4,7 @@ using PanGu;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Objects.SqlClient;
+using System.Data.Entity.SqlServer;
 using System.Linq;
 using System.Net;
 using System.Text;
