@@ -85,10 +85,14 @@ namespace cyvaRa
             {
                 //读取所有任务
                 List<yy_Page_BuildTask> Tasks = new List<yy_Page_BuildTask>();
-                Common.DBAction(delegate(cyvaRaEntities db)
+                try
                 {
-                    Tasks = db.yy_Page_BuildTask.Where(a => a.Status == 0).ToList();
-                });
+                    Common.DBAction(delegate(cyvaRaEntities db)
+                    {
+                        Tasks = db.yy_Page_BuildTask.Where(a => a.Status == 0).ToList();
+                    });
+                }
+                catch { Tasks = null; }
                 if (Tasks == null || Tasks.Count < 1)
                 {
                     TaskIsRunning = false;

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="Res.ashx.cs" Class="cyvaRa.Res" %>

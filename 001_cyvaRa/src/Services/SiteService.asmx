@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="SiteService.asmx.cs" Class="cyvaRa.Services.SiteService" %>

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="getRemoteImage.ashx.cs" Class="cyvaRa.getRemoteImage" %>

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="imageManager.ashx.cs" Class="cyvaRa.imageManager" %>

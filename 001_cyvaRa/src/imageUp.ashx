@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="imageUp.ashx.cs" Class="cyvaRa.imageUp" %>
