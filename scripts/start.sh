@@ -28,7 +28,9 @@ cleanup() { [ ${#pids[@]} -eq 0 ] || kill "${pids[@]}" 2>/dev/null || true; }
 trap cleanup EXIT INT TERM
 
 if ! (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; then
-  dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll >>"$ROOT/.run/sqlserver.log" 2>&1 &
+  # the stand-in reaches PostgreSQL over TCP as its superuser, with a password set here
+  runuser -u postgres -- psql -q -c "ALTER USER postgres PASSWORD 'postgres'" >/dev/null
+  PGHOST=127.0.0.1 PGPASSWORD=postgres dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll >>"$ROOT/.run/sqlserver.log" 2>&1 &
   pids+=($!)
 fi
 
