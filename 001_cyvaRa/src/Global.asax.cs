@@ -211,16 +211,21 @@ namespace cyvaRa
 
         protected void Application_End(object sender, EventArgs e)
         {
-            //查询数据库是否有没有完成的任务
-            long i = long.Parse((SqlHelper.ExecuteScalar(Common.DB_Insert, CommandType.Text, "SELECT COUNT(1) FROM yy_Page_BuildTask WITH(NOLOCK) WHERE Status<2")).ToString());
-            if (i > 0)
+            // an exception here stops the restart of the application on Mono: the site would hang
+            try
             {
-                if (string.IsNullOrEmpty(TaskProtect)) { try { TaskProtect = Settings["Biz_SiteAddress"]; } catch { } }
-                using (WebClient wc = new WebClient())
+                //查询数据库是否有没有完成的任务
+                long i = long.Parse((SqlHelper.ExecuteScalar(Common.DB_Insert, CommandType.Text, "SELECT COUNT(1) FROM yy_Page_BuildTask WITH(NOLOCK) WHERE Status<2")).ToString());
+                if (i > 0)
                 {
-                    wc.DownloadString(TaskProtect);
+                    if (string.IsNullOrEmpty(TaskProtect)) { try { TaskProtect = Settings["Biz_SiteAddress"]; } catch { } }
+                    using (WebClient wc = new WebClient())
+                    {
+                        wc.DownloadString(TaskProtect);
+                    }
                 }
             }
+            catch { }
         }
 
         protected void Application_Error(object sender, EventArgs e)
