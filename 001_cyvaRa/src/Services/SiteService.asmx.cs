@@ -431,6 +431,10 @@ namespace cyvaRa.Services
         {
             try
             {
+                SqlHelper.ExecuteNonQuery(Common.DB_Insert, System.Data.CommandType.Text, "INSERT INTO yy_Message (LMName, LMEmail, LMPhone, LMAddress, LMMsg, CreateDate) VALUES (@LMName, @LMEmail, @LMPhone, @LMAddress, @LMMsg, @CreateDate)",
+                    new System.Data.SqlClient.SqlParameter("@LMName", LMName ?? ""), new System.Data.SqlClient.SqlParameter("@LMEmail", LMEmail ?? ""), new System.Data.SqlClient.SqlParameter("@LMPhone", LMPhone ?? ""),
+                    new System.Data.SqlClient.SqlParameter("@LMAddress", LMAddress ?? ""), new System.Data.SqlClient.SqlParameter("@LMMsg", LMMsg ?? ""), new System.Data.SqlClient.SqlParameter("@CreateDate", DateTime.Now));
+
                 //实例化Mail
                 Mail _Mail = new Mail(Global.Settings["MailUrl"], int.Parse(Global.Settings["MailPort"]), Global.Settings["MailAccount"], Global.Settings["MailPassword"]);
 

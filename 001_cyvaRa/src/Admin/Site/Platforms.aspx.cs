@@ -56,14 +56,14 @@ namespace cyvaRa.Admin.Site
 
             // SaveAs needs the dated folder to exist first. Each day gets a new folder, such as
             // Upload/2024-05-01.
-            if (!Directory.Exists(Server.MapPath("~/Images/Upload/" + date)))//检测文件夹是否存在，不在则创建
+            if (!Directory.Exists(Server.MapPath("~/Images/upload/" + date)))//检测文件夹是否存在，不在则创建
             {
-                Directory.CreateDirectory(Server.MapPath("~/Images/Upload/" + date));
+                Directory.CreateDirectory(Server.MapPath("~/Images/upload/" + date));
             }
 
             // The file is written before the database insert, so a failing insert leaves the file
             // on disk.
-            ImgUpload.SaveAs(Server.MapPath("~/Images/Upload/" + date + "/" + key + type));//保存文件
+            ImgUpload.SaveAs(Server.MapPath("~/Images/upload/" + date + "/" + key + type));//保存文件
             
             Common.DBAction(db =>
             {
@@ -71,7 +71,7 @@ namespace cyvaRa.Admin.Site
                 {
                     Name = TextBox1.Text,
                     Link = TextBox2.Text,
-                    Image = "/Images/Upload/" + date + "/" + key + type,
+                    Image = "/Images/upload/" + date + "/" + key + type,
                     CreateDate = DateTime.Now
                 };
                 
