@@ -38,17 +38,17 @@ namespace cyvaRa.Admin.News
                 t = 0;
             }
             Common.DBAction(bg);
-            pageCount = DataCount % 20 == 0 ? DataCount / 20 : DataCount / 20 + 1;
+            pageCount = DataCount % 10 == 0 ? DataCount / 10 : DataCount / 10 + 1;
         }
         //查询并返回数据
         void bg(cyvaRaEntities db)
         {
             //新闻类型
             NewTypes = Common.ToDynamicList((from a in db.yy_News_Type orderby a.ID descending select new { ID = a.ID, Name = a.Name }).ToList());
-            DataCount = db.yy_News.Select(a => 1).Count();
             // The id is wrapped in commas so that t=3 gives ",3," and matches only a list entry
             // bounded by commas, not 13 or 31.
             string _t = "," + t + ",";
+            DataCount = db.yy_News.Where(a => t == 0 || a.TypeIDs.Contains(_t)).Select(a => 1).Count();
             //开始查询数据
             DBList = db.yy_News.OrderByDescending(a => a.ID)
                 .Where(a => t == 0 || a.TypeIDs.Contains(_t))

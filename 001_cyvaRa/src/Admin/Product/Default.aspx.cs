@@ -35,8 +35,8 @@ namespace cyvaRa.Admin.Product
                 {
                     PctTypes.Append("<li><a href=\"default.aspx?t=" + t.ID + "\">" + t.Name + "</a></li>");
                 }
-                DataCount = db.yy_Product.Select(a => 1).Count();
                 string _t = "," + t + ",";
+                DataCount = db.yy_Product.Where(a => t == 0 || a.TypeIDs.Contains(_t)).Select(a => 1).Count();
                 DBList = db.yy_Product
                     .OrderByDescending(a => a.ID)
                     .Where(a => t == 0 || a.TypeIDs.Contains(_t))

@@ -27,7 +27,7 @@ namespace cyvaRa.Admin.Product
         {
             if (!int.TryParse(Request.QueryString["id"], out _ID))
             {
-                Response.Write("<script>alert('获取产品编号错误！'); window.location.href='/Admin/Default.aspx'</script>");
+                Response.Write("<script>alert('获取产品编号错误！'); window.location.href='Default.aspx'</script>");
             }
 
             // On postback the fields keep the admin's edits; reloading from the database here
