@@ -58,14 +58,6 @@ namespace PanGu
             string location = typeof(Segment).Assembly.Location;
             if (!string.IsNullOrEmpty(location))
                 yield return Path.Combine(Path.GetDirectoryName(location), "Resources");
-            // ASP.NET may shadow-copy assemblies: CodeBase still names the original bin folder.
-            string codeBase = typeof(Segment).Assembly.CodeBase;
-            Uri uri;
-            if (!string.IsNullOrEmpty(codeBase) && Uri.TryCreate(codeBase, UriKind.Absolute, out uri) && uri.IsFile)
-                yield return Path.Combine(Path.GetDirectoryName(uri.LocalPath), "Resources");
-            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            yield return Path.Combine(baseDir, "Resources");
-            yield return Path.Combine(Path.Combine(baseDir, "bin"), "Resources");
         }
 
         /// <summary>
@@ -107,10 +99,5 @@ namespace PanGu
     {
         public string Word;
         public int Rank;
-
-        public override string ToString()
-        {
-            return Word + "/" + Rank;
-        }
     }
 }

@@ -26,53 +26,38 @@ namespace System.ServiceProcess
     {
         private const string StateServerName = "aspnet_state";
         private const int StateServerPort = 42424;
-        private static readonly string[] StateServerPaths = { "/usr/bin/asp-state4", "/usr/local/bin/asp-state4" };
+        private const string StateServerExe = "/usr/bin/asp-state4";
 
         // Processes started here stay referenced so their redirected stdin is never closed.
         private static readonly List<Process> Started = new List<Process>();
 
-        private readonly string serviceName;
-
-        public ServiceController(string name)
+        private ServiceController()
         {
-            if (name == null)
-                throw new ArgumentNullException("name");
-            serviceName = name;
         }
 
         public string ServiceName
         {
-            get { return serviceName; }
-        }
-
-        public string DisplayName
-        {
-            get { return serviceName; }
+            get { return StateServerName; }
         }
 
         public static ServiceController[] GetServices()
         {
-            return new ServiceController[] { new ServiceController(StateServerName) };
+            return new ServiceController[] { new ServiceController() };
         }
 
         public ServiceControllerStatus Status
         {
-            get { return IsStateServer() && PortAnswers() ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped; }
+            get { return PortAnswers() ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped; }
         }
 
         public void Start()
         {
-            if (!IsStateServer())
-                throw new InvalidOperationException("Service " + serviceName + " was not found on this computer.");
             if (PortAnswers())
                 return;
-            string exe = null;
-            foreach (string path in StateServerPaths)
-                if (File.Exists(path)) { exe = path; break; }
-            if (exe == null)
+            if (!File.Exists(StateServerExe))
                 throw new InvalidOperationException("Cannot start service aspnet_state: asp-state4 is not installed (Debian package mono-xsp4).");
 
-            ProcessStartInfo info = new ProcessStartInfo(exe);
+            ProcessStartInfo info = new ProcessStartInfo(StateServerExe);
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
             Process process = Process.Start(info);
@@ -89,11 +74,6 @@ namespace System.ServiceProcess
                 Thread.Sleep(200);
             }
             throw new InvalidOperationException("Cannot start service aspnet_state: asp-state4 did not listen on port " + StateServerPort + " within 10 s.");
-        }
-
-        private bool IsStateServer()
-        {
-            return string.Equals(serviceName, StateServerName, StringComparison.OrdinalIgnoreCase);
         }
 
         private static bool PortAnswers()
