@@ -112,6 +112,7 @@ namespace cyvaRa
                         long[] ids = Common.DeSerialize_Json<long[]>(task.BuildEntity);
 
                         bool IsStopByUser = false;
+                        bool HasError = false;
                         if (task.BuildCount > 0 && task.BuildCount >= ids.Length)
                         {
                             task.BuildCount = ids.Length - 1;
@@ -155,13 +156,14 @@ namespace cyvaRa
                                 }) + ",");
                                 _DB.BuildTask_ChangeStatus(task.ID, 3);
                                 _DB.BuildTask_ChangeProcess(task.ID, 1);
+                                HasError = true;
 
                             }
 
                             Thread.Sleep(1);
                         }
 
-                        if (!IsStopByUser)
+                        if (!IsStopByUser && !HasError)
                         {
                             _DB.BuildTask_ChangeStatus(task.ID, 2);
                         }

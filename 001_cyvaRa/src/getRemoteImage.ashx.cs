@@ -123,6 +123,8 @@ namespace cyvaRa
 
                         SaveUrl = fileName;
                     }
+
+                    tmpNames.Add("/Images/upload/" + SaveUrl);
                 }
             }
             catch (Exception)
@@ -134,7 +136,7 @@ namespace cyvaRa
                 wc.Dispose();
             }
 
-            context.Response.Write("{url:'/Images/upload/" + SaveUrl + "',tip:'远程图片抓取成功！',srcUrl:'" + s + "'}");
+            context.Response.Write("{url:'" + converToString(tmpNames) + "',tip:'远程图片抓取成功！',srcUrl:'" + s + "'}");
         }//end processrequest
 
         private string converToString(ArrayList tmpNames)
@@ -143,11 +145,11 @@ namespace cyvaRa
 
             for (int i = 0, len = tmpNames.Count; i < len; i++)
             {
-                restr += tmpNames[i] + "ue_separate_ue";
+                restr += tmpNames[i];
 
-                if (i == tmpNames.Count - 1)
+                if (i < tmpNames.Count - 1)
                 {
-                    restr += tmpNames[i];
+                    restr += "ue_separate_ue";
                 }
             }
 

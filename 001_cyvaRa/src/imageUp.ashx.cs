@@ -41,7 +41,7 @@ namespace cyvaRa
 
             hash = up.upFile(context, pathbase, fileTypes, _MaxSize);
 
-            if (Global.Settings["EnabelWatermark"].Equals("true"))
+            if (Global.Settings["EnabelWatermark"].Equals("true") && hash["state"].Equals("SUCCESS"))
             {
                 Image image1 = Image.FromFile(context.Server.MapPath(hash["url"].ToString()));
 

@@ -142,6 +142,12 @@ namespace cyvaRa.Tests
             Assert.True(Task().GetProperty("BuildCount").GetInt64() >= Task().GetProperty("TotalCount").GetInt64());
             Assert.Contains("<h1>联系我们</h1>", P2.Fetch("/contact.html"));
             Assert.Contains("id=\"tasks\"", b.Get("/Admin/Page/BuildSchedule.aspx"));
+
+            // a news detail task whose news item is gone ends at 3 with the error in its history
+            b.Get("/Admin/Page/Builder.aspx?id=7&dataid=999999999");
+            Assert.True(P2.Until(() => Task().GetProperty("Status").GetInt32() > 1), "the failing task ends");
+            Assert.Equal(3, Task().GetProperty("Status").GetInt32());
+            Assert.Contains("新闻不存在 (ID=999999999)", Task().GetProperty("BuildHistory").GetString());
         }
 
         [Fact]
@@ -190,6 +196,7 @@ namespace cyvaRa.Tests
         public void SinglePages_AddedOnceListedAndEdited()
         {
             var b = Site.Admin();
+            Assert.Contains("window.location.href='SinglePageList.aspx'", b.Get("/Admin/Page/SinglePage.aspx?id=abc"));
             string name = "单页" + Tag;
             b.Submit("/Admin/Page/SinglePageList.aspx", "Button1", new Dictionary<string, string> { ["TextBox1"] = name });
             b.Submit("/Admin/Page/SinglePageList.aspx", "Button1", new Dictionary<string, string> { ["TextBox1"] = name });

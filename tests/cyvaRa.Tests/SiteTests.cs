@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -10,6 +11,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 namespace cyvaRa.Tests
@@ -97,7 +99,7 @@ namespace cyvaRa.Tests
         public void Banners_AddedWatermarkedWrittenToConfigAndDeleted()
         {
             var b = Site.Admin();
-            string title = "广告" + Tag, href = "http://banner.example/" + Tag;
+            string title = "广告" + Tag, href = "http://banner.example/item?id=" + Tag + "&from=banner";
             b.Submit("/Admin/Site/Banners.aspx", "Button1", F("BannerTitle", title, "BannerHref", href), "FileUpload1", "a.png", P2.Png);
             Assert.Contains("添加成功", b.Html);
             var row = Regex.Match(b.Get("/Admin/Site/Banners.aspx"), "<tr><td>(\\d+)</td><td><a href=\"([^\"]+)\"><img[^>]*></a></td><td>" + title + "</td>");
@@ -108,9 +110,9 @@ namespace cyvaRa.Tests
             byte[] img = P2.Bytes(path);
             Assert.Equal(0x89, img[0]);
             Assert.NotEqual(P2.Png, img);
-            string config = P2.Fetch("/Images/Banner/config.xml");
-            Assert.Contains("<url>" + path + "</url>", config);
-            Assert.Contains("<link>" + href + "</link>", config);
+            var slide = XDocument.Load(new MemoryStream(P2.Bytes("/Images/Banner/config.xml"))).Descendants("slide").First();
+            Assert.Equal(path, slide.Element("url").Value);
+            Assert.Equal(href, slide.Element("link").Value);
 
             Assert.DoesNotContain(title, b.Get("/Admin/Site/Banners.aspx?action=del&id=" + row.Groups[1].Value));
             Assert.Null(P2.Bytes(path));
@@ -215,6 +217,23 @@ namespace cyvaRa.Tests
             Assert.Matches("^/Images/upload/\\d{4}-\\d\\d-\\d\\d/[0-9a-f-]{36}\\.png$", url);
             Assert.Equal(0x89, P2.Bytes(url)[0]);
             Assert.Contains(url + "ue_separate_ue", http.GetStringAsync("/imageManager.ashx?action=get").Result);
+
+            // several URLs: one entry each, in order, a refused one as error!
+            var mp = new MultipartFormDataContent { { new StringContent("1"), "dir" }, { new ByteArrayContent(P2.Png), "upfile", "a.png" } };
+            string small = Regex.Match(http.PostAsync("/imageUp.ashx", mp).Result.Content.ReadAsStringAsync().Result, "'url':'([^']*)'").Groups[1].Value;
+            answer = http.GetStringAsync("/getRemoteImage.ashx?upfile=" + E(Browser.Base + "/Images/logo.png" + "ue_separate_ue" + Browser.Base + "/a.txt" + "ue_separate_ue" + Browser.Base + small)).Result;
+            string[] urls = Regex.Split(Regex.Match(answer, "url:'([^']*)'").Groups[1].Value, "ue_separate_ue");
+            Assert.Equal(3, urls.Length);
+            Assert.Equal("error!", urls[1]);
+            int Width(string u) => BinaryPrimitives.ReadInt32BigEndian(P2.Bytes(u).AsSpan(16));
+            Assert.Equal(Width("/Images/logo.png"), Width(urls[0]));
+            Assert.Equal(4, Width(urls[2]));
+
+            // a refused type answers its state, not an error page
+            mp = new MultipartFormDataContent { { new StringContent("1"), "dir" }, { new ByteArrayContent(Encoding.UTF8.GetBytes("text")), "upfile", "a.txt" } };
+            res = http.PostAsync("/imageUp.ashx", mp).Result;
+            Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+            Assert.Contains("'state':'不允许的文件类型'", res.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]

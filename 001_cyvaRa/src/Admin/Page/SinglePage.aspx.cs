@@ -21,7 +21,7 @@ namespace cyvaRa.Admin.Page
         {
             if (!int.TryParse(Request.QueryString["id"], out _ID))
             {
-                Response.Write("<script>window.location.href='/Admin/News.aspx'</script>");
+                Response.Write("<script>window.location.href='SinglePageList.aspx'</script>");
             }
             if (IsPostBack)
                 return;

@@ -176,10 +176,8 @@ namespace cyvaRa.Admin.Site
                 foreach (cyvaRa.Core.yy_Banner md in barr)
                 {
                     content.AppendLine("<slide>");
-                    // ImgPath and Href are written unescaped, so a link containing & or < yields
-                    // malformed XML.
-                    content.AppendLine("<url>" + md.ImgPath + "</url>");
-                    content.AppendLine("<link>" + md.Href + "</link>");
+                    content.AppendLine("<url>" + System.Security.SecurityElement.Escape(md.ImgPath) + "</url>");
+                    content.AppendLine("<link>" + System.Security.SecurityElement.Escape(md.Href) + "</link>");
                     content.AppendLine("</slide>");
                     // After each slide a transition is picked at random; Next's upper bound is
                     // exclusive, so all four entries are reachable.
