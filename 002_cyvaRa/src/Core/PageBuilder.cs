@@ -40,7 +40,6 @@ namespace cyvaRa.Core
             {
                 throw new Exception("页面模板不存在 (PageID=" + pageId + ")");
             }
-            string code = page.PageCode ?? string.Empty;
 
             switch (page.PageKind)
             {
@@ -51,27 +50,26 @@ namespace cyvaRa.Core
                     BuildList(page, dataId, db => db.yy_Product.Where(a => a.OnSale == 1).OrderByDescending(a => a.ID), onPage);
                     break;
                 case 3:
-                    yy_News news = null;
-                    Common.DBAction(db => { news = db.yy_News.FirstOrDefault(a => a.ID == dataId); });
-                    if (news == null)
-                    {
-                        throw new Exception("新闻不存在 (ID=" + dataId + ")");
-                    }
-                    Save(page, dataId, 1, FillFields(code, news));
+                    BuildDetail(page, dataId, db => db.yy_News.FirstOrDefault(a => a.ID == dataId), "新闻");
                     break;
                 case 4:
-                    yy_Product product = null;
-                    Common.DBAction(db => { product = db.yy_Product.FirstOrDefault(a => a.ID == dataId); });
-                    if (product == null)
-                    {
-                        throw new Exception("产品不存在 (ID=" + dataId + ")");
-                    }
-                    Save(page, dataId, 1, FillFields(code, product));
+                    BuildDetail(page, dataId, db => db.yy_Product.FirstOrDefault(a => a.ID == dataId), "产品");
                     break;
                 default:
-                    Save(page, dataId, 1, code);
+                    Save(page, dataId, 1, page.PageCode ?? string.Empty);
                     break;
             }
+        }
+
+        private void BuildDetail<T>(yy_Page page, long dataId, Func<cyvaRaEntities, T> find, string what) where T : class
+        {
+            T row = null;
+            Common.DBAction(db => { row = find(db); });
+            if (row == null)
+            {
+                throw new Exception(what + "不存在 (ID=" + dataId + ")");
+            }
+            Save(page, dataId, 1, FillFields(page.PageCode ?? string.Empty, row));
         }
 
         private void BuildList<T>(yy_Page page, long dataId, Func<cyvaRaEntities, IOrderedQueryable<T>> query, Func<long, long, bool> onPage)

@@ -20,7 +20,7 @@ namespace cyvaRa.Core
         }
 
         /// <summary>
-        /// 保存上传的文件, 返回 state ("SUCCESS" 或原因), url, title, originalName.
+        /// 保存上传的文件, 返回 state ("SUCCESS" 或原因) 和 url.
         /// </summary>
         /// <param name="size">大小上限 (MB)</param>
         public Hashtable upFile(HttpContext cxt, string pathbase, string[] filetype, int size)
@@ -28,7 +28,6 @@ namespace cyvaRa.Core
             Hashtable info = new Hashtable();
             string state = "SUCCESS";
             string url = string.Empty;
-            string originalName = string.Empty;
             try
             {
                 HttpPostedFile file = cxt.Request.Files.Count == 0 ? null : (cxt.Request.Files["upfile"] ?? cxt.Request.Files[0]);
@@ -38,8 +37,7 @@ namespace cyvaRa.Core
                 }
                 else
                 {
-                    originalName = Path.GetFileName(file.FileName.Replace('\\', '/'));
-                    string ext = Path.GetExtension(originalName).ToLowerInvariant();
+                    string ext = Path.GetExtension(file.FileName.Replace('\\', '/')).ToLowerInvariant();
                     if (Array.IndexOf(filetype, ext) == -1)
                     {
                         state = "不允许的文件类型";
@@ -69,8 +67,6 @@ namespace cyvaRa.Core
             }
             info.Add("state", state);
             info.Add("url", url);
-            info.Add("title", getOtherInfo(cxt, "pictitle") ?? originalName);
-            info.Add("originalName", originalName);
             return info;
         }
     }

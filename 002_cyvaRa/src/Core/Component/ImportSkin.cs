@@ -41,42 +41,35 @@ namespace cyvaRa.Core.Component
                 return "文件为空。";
             }
             string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            try
+            using (ZipArchive archive = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read))
             {
-                using (ZipArchive archive = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read))
+                // 先检查全部条目, 有越出皮肤目录的就整个拒绝
+                List<KeyValuePair<ZipArchiveEntry, string>> items = new List<KeyValuePair<ZipArchiveEntry, string>>();
+                foreach (ZipArchiveEntry entry in archive.Entries)
                 {
-                    // 先检查全部条目, 有越出皮肤目录的就整个拒绝
-                    List<KeyValuePair<ZipArchiveEntry, string>> items = new List<KeyValuePair<ZipArchiveEntry, string>>();
-                    foreach (ZipArchiveEntry entry in archive.Entries)
+                    string name = entry.FullName.Replace('\\', '/');
+                    string target = Path.GetFullPath(Path.Combine(root, name.Replace('/', Path.DirectorySeparatorChar)));
+                    if (!target.StartsWith(root, StringComparison.Ordinal) && target + Path.DirectorySeparatorChar != root)
                     {
-                        string name = entry.FullName.Replace('\\', '/');
-                        string target = Path.GetFullPath(Path.Combine(root, name.Replace('/', Path.DirectorySeparatorChar)));
-                        if (!target.StartsWith(root, StringComparison.Ordinal) && target + Path.DirectorySeparatorChar != root)
-                        {
-                            return "压缩包中的路径不合法：" + entry.FullName;
-                        }
-                        items.Add(new KeyValuePair<ZipArchiveEntry, string>(entry, target));
+                        return "压缩包中的路径不合法：" + entry.FullName;
                     }
-                    Directory.CreateDirectory(root);
-                    foreach (var item in items)
+                    items.Add(new KeyValuePair<ZipArchiveEntry, string>(entry, target));
+                }
+                Directory.CreateDirectory(root);
+                foreach (var item in items)
+                {
+                    if (item.Key.FullName.EndsWith("/") || item.Key.FullName.EndsWith("\\"))
                     {
-                        if (item.Key.FullName.EndsWith("/") || item.Key.FullName.EndsWith("\\"))
-                        {
-                            Directory.CreateDirectory(item.Value);
-                            continue;
-                        }
-                        Directory.CreateDirectory(Path.GetDirectoryName(item.Value));
-                        using (Stream source = item.Key.Open())
-                        using (FileStream target = new FileStream(item.Value, FileMode.Create))
-                        {
-                            source.CopyTo(target);
-                        }
+                        Directory.CreateDirectory(item.Value);
+                        continue;
+                    }
+                    Directory.CreateDirectory(Path.GetDirectoryName(item.Value));
+                    using (Stream source = item.Key.Open())
+                    using (FileStream target = new FileStream(item.Value, FileMode.Create))
+                    {
+                        source.CopyTo(target);
                     }
                 }
-            }
-            catch (InvalidDataException ex)
-            {
-                return ex.Message;
             }
             return string.Empty;
         }
