@@ -9,15 +9,7 @@ PORT=${PORT:-8080}
 FCGI=$((PORT + 1000))
 RUN="$ROOT/.run/site-$PORT"
 
-need=()
-command -v mono >/dev/null || need+=(mono-complete)
-command -v fastcgi-mono-server4 >/dev/null || need+=(mono-fastcgi-server4)
-command -v asp-state4 >/dev/null || need+=(mono-xsp4)
-command -v nginx >/dev/null || [ -x /usr/sbin/nginx ] || need+=(nginx-light)
-command -v pg_ctlcluster >/dev/null || need+=(postgresql)
-if [ ${#need[@]} -gt 0 ]; then
-  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
-fi
+bash scripts/install.sh
 
 mkdir -p "$ROOT/.run"
 pg_ctlcluster 15 main start 2>/dev/null || true
