@@ -20,7 +20,7 @@ namespace cyvaRa.Tests
         static readonly Lazy<Browser> Dba = new Lazy<Browser>(Site.Admin);
 
         /// <summary>Uploads a small PNG through imageUp.ashx as the editor page does; returns the saved url.</summary>
-        static string Upload()
+        internal static string Upload()
         {
             var mp = new MultipartFormDataContent { { new StringContent("1"), "dir" }, { new ByteArrayContent(P2.Png), "upfile", "a.png" } };
             string t = new HttpClient { BaseAddress = new Uri(Browser.Base) }.PostAsync("/imageUp.ashx", mp).Result.Content.ReadAsStringAsync().Result;

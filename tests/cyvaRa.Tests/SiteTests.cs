@@ -219,8 +219,7 @@ namespace cyvaRa.Tests
             Assert.Contains(url + "ue_separate_ue", http.GetStringAsync("/imageManager.ashx?action=get").Result);
 
             // several URLs: one entry each, in order, a refused one as error!
-            var mp = new MultipartFormDataContent { { new StringContent("1"), "dir" }, { new ByteArrayContent(P2.Png), "upfile", "a.png" } };
-            string small = Regex.Match(http.PostAsync("/imageUp.ashx", mp).Result.Content.ReadAsStringAsync().Result, "'url':'([^']*)'").Groups[1].Value;
+            string small = BackOfficeTests.Upload();
             answer = http.GetStringAsync("/getRemoteImage.ashx?upfile=" + E(Browser.Base + "/Images/logo.png" + "ue_separate_ue" + Browser.Base + "/a.txt" + "ue_separate_ue" + Browser.Base + small)).Result;
             string[] urls = Regex.Split(Regex.Match(answer, "url:'([^']*)'").Groups[1].Value, "ue_separate_ue");
             Assert.Equal(3, urls.Length);
@@ -230,7 +229,7 @@ namespace cyvaRa.Tests
             Assert.Equal(4, Width(urls[2]));
 
             // a refused type answers its state, not an error page
-            mp = new MultipartFormDataContent { { new StringContent("1"), "dir" }, { new ByteArrayContent(Encoding.UTF8.GetBytes("text")), "upfile", "a.txt" } };
+            var mp = new MultipartFormDataContent { { new StringContent("1"), "dir" }, { new ByteArrayContent(Encoding.UTF8.GetBytes("text")), "upfile", "a.txt" } };
             res = http.PostAsync("/imageUp.ashx", mp).Result;
             Assert.Equal(HttpStatusCode.OK, res.StatusCode);
             Assert.Contains("'state':'不允许的文件类型'", res.Content.ReadAsStringAsync().Result);
