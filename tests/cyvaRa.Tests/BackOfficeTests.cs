@@ -86,14 +86,23 @@ namespace cyvaRa.Tests
             Assert.Contains("验证码错误", Try(Site.AdminName, Site.AdminPwd, false));
             Assert.Contains("不存在当前用户", Try(Site.AdminName, "wrong-password", true));
             Assert.Contains("不存在当前用户", Try("nobody", Site.AdminPwd, true));
+            // a session that never loaded the captcha image
+            var fresh = new Browser();
+            fresh.Get("/Admin/Login.aspx");
+            Assert.Contains("验证码错误", fresh.Submit(null, "Button1", new() { ["username"] = Site.AdminName, ["userpwd"] = Site.AdminPwd, ["checkcode"] = "1234" }));
         }
 
         [Fact]
-        public void Login_NicknameEntryAndGoOutEndTheSession()
+        public void Login_NicknameEntryNeedsALoginAndGoOutEndsTheSession()
         {
+            const string entry = "/Admin/Login.aspx?nickname=qquser&figureurl=http%3A%2F%2Fimg.example%2Fq.png";
             _ = Site.Installed;
-            var b = new Browser();
-            b.Get("/Admin/Login.aspx?nickname=qquser&figureurl=http%3A%2F%2Fimg.example%2Fq.png");
+            var anon = new Browser();
+            anon.Get(entry);
+            anon.Get("/Admin/Site/Default.aspx");
+            Assert.EndsWith("/Admin/Login.aspx", anon.Url);
+            var b = Site.Admin();
+            b.Get(entry);
             Assert.EndsWith("/Admin/Site/Default.aspx", b.Url);
             Assert.Contains("qquser", b.Html);
             b.Get("/GoOut.aspx");

@@ -16,6 +16,14 @@ namespace cyvaRa.Tests
             // the Admin pages send a visitor without a session to the login page
             b.Get("/Admin/News/Default.aspx");
             Assert.Contains("/Admin/Login.aspx", b.Url);
+            // once installed, the form installs nothing more
+            string again = new Browser().Submit("/Install/default.aspx", "Button1", new Dictionary<string, string>
+            {
+                ["dbhost"] = "127.0.0.1", ["DBName"] = Site.DBName + "b", ["DBAccount"] = "sa", ["DBPWD"] = "x",
+                ["AdminName"] = "other", ["AdminPWD"] = "other123", ["AdminMail"] = "other@mail.example",
+            });
+            Assert.Contains("系统已安装", again);
+            Assert.DoesNotContain("安装成功", again);
         }
 
         [Fact]

@@ -41,6 +41,20 @@ namespace cyvaRa.Tests
             return false;
         }
 
+        /// <summary>
+        /// The site reads its settings once per application (Global.Settings): after they change it is restarted by rewriting
+        /// its Web.config (CYVARA_SITE_DIR, the deployed copy scripts/test.sh serves). b is a browser logged in before.
+        /// </summary>
+        public static void Restart(Browser b)
+        {
+            string dir = Environment.GetEnvironmentVariable("CYVARA_SITE_DIR");
+            Assert.False(string.IsNullOrEmpty(dir), "CYVARA_SITE_DIR (the deployed site folder) is needed to restart the site after its settings change");
+            string config = Path.Combine(dir, "Web.config");
+            File.WriteAllBytes(config, File.ReadAllBytes(config));
+            // the session ends with the application: then the new one has read the settings
+            Assert.True(Until(() => { try { b.Get("/Admin/Page/DataView.aspx"); return b.Url.Contains("Login.aspx"); } catch { return false; } }, 180), "the site restarts");
+        }
+
         /// <summary>Runs sql through Admin/Page/DataView.aspx and returns the cells of the table it shows.</summary>
         public static List<string[]> Sql(Browser b, string sql)
         {
@@ -154,7 +168,10 @@ namespace cyvaRa.Tests
         public void BuildPages_WritesColumnAndDetailPagesWithTheirData_ListsArePaged()
         {
             var b = Site.Admin();
-            // detail pages are built for the news and products of the dates Install sets (2013-09-01 to 2013-09-15)
+            // detail pages are built for the news and products since the start dates Install sets (2013-09-01), with no end date set
+            P2.Sql(b, "UPDATE yy_SiteSetting SET Value = '' WHERE ConfigKey IN ('Master_NewsInfo_EndTime', 'Master_ProductInfo_EndTime')");
+            P2.Restart(b);
+            b = Site.Admin();
             P2.Sql(b, "INSERT INTO yy_News (Title, Summary, Info, KeyWords, TypeIDs, ShowIndex, IsShow, LookCount, DefaultImg, ImgList, CreateDate) VALUES "
                 + string.Join(",", Enumerable.Range(1, 12).Select(i => $"(N'新闻{Tag}_{i}', N'摘要', N'<p>正文{Tag}_{i}</p>', N'', N'', 0, 1, 0, N'', N'[]', '2013-09-05')")));
             P2.Sql(b, "INSERT INTO yy_Product (Title, Summary, Info, KeyWords, TypeIDs, ShowIndex, OnSale, LookCount, DefaultImg, ImgList, CreateDate, Price) VALUES "

@@ -68,23 +68,14 @@ namespace cyvaRa.Tests
             return head + "\r\n\r\n" + body;
         }
 
-        /// <summary>
-        /// One sink for the run. The site reads its settings once per application (Global.Settings), so the Mail* settings
-        /// are pointed at the sink through DataView and the site is then restarted by rewriting its Web.config
-        /// (CYVARA_SITE_DIR, the deployed copy scripts/test.sh serves).
-        /// </summary>
+        /// <summary>One sink for the run: the Mail* settings are pointed at it through DataView, then the site restarts.</summary>
         public static readonly Lazy<SmtpSink> Shared = new Lazy<SmtpSink>(() =>
         {
             var sink = new SmtpSink();
-            string dir = Environment.GetEnvironmentVariable("CYVARA_SITE_DIR");
-            Assert.False(string.IsNullOrEmpty(dir), "CYVARA_SITE_DIR (the deployed site folder) is needed to restart the site after the mail settings change");
             var b = Site.Admin();
             P2.Sql(b, "UPDATE yy_SiteSetting SET Value = '127.0.0.1' WHERE ConfigKey = 'MailUrl'");
             P2.Sql(b, $"UPDATE yy_SiteSetting SET Value = '{sink.Port}' WHERE ConfigKey = 'MailPort'");
-            string config = Path.Combine(dir, "Web.config");
-            File.WriteAllBytes(config, File.ReadAllBytes(config));
-            // the session ends with the application: then the new one has read the settings
-            Assert.True(P2.Until(() => { try { b.Get("/Admin/Page/DataView.aspx"); return b.Url.Contains("Login.aspx"); } catch { return false; } }, 180), "the site restarts");
+            P2.Restart(b);
             return sink;
         });
     }
@@ -186,17 +177,44 @@ namespace cyvaRa.Tests
             var sink = SmtpSink.Shared.Value;
             var b = Site.Admin();
             var visitor = new Browser();
-            Assert.Equal("1", visitor.Service("Message_Send", new { LMMsg = "你好 " + Tag, LMName = "Tom" + Tag, LMPhone = "123", LMAddress = "地址", LMEmail = "tom@mail.example" }));
-            Assert.Contains(sink.Mails, m => m.To.Contains("webmaster@mail.example") && m.Text.Contains("客户名称：Tom" + Tag));
+            Assert.Equal("1", visitor.Service("Message_Send", new { LMMsg = "你好 " + Tag, LMName = "Tom" + Tag, LMPhone = "123", LMAddress = "地址 A&B", LMEmail = "tom@mail.example" }));
+            Assert.Contains(sink.Mails, m => m.To.Contains("webmaster@mail.example") && m.Text.Contains("客户名称：Tom" + Tag) && m.Text.Contains("联系地址：地址 A&amp;B<"));
             // a mail the server refuses still leaves the message kept
             Assert.NotEqual("1", visitor.Service("Message_Send", new { LMMsg = "reject-me", LMName = "Ann" + Tag, LMPhone = "", LMAddress = "", LMEmail = "" }));
             b.Get("/Admin/Message/Default.aspx");
-            Assert.Contains("<td>Tom" + Tag + "</td><td>tom@mail.example</td><td>123</td><td>地址</td><td>你好 " + Tag + "</td>", b.Html);
+            Assert.Contains("<td>Tom" + Tag + "</td><td>tom@mail.example</td><td>123</td><td>地址 A&amp;B</td><td>你好 " + Tag + "</td>", b.Html);
             Assert.Contains("Ann" + Tag, b.Html);
 
             Assert.Equal("1", b.Service("Mail_Send", new { _mail = "" }));
             Assert.Contains(sink.Mails, m => m.To.Contains(Site.AdminMail) && m.Text.Contains("测试邮件。"));
         }
+
+        /// <summary>Serves the site's files as another host would: on this machine's first IPv4 address that is neither loopback nor private.</summary>
+        static readonly Lazy<string> RemoteHost = new Lazy<string>(() =>
+        {
+            var ip = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address.GetAddressBytes())
+                .First(x => x.Length == 4 && x[0] != 127 && x[0] != 10 && !(x[0] == 172 && (x[1] & 0xf0) == 16) && !(x[0] == 192 && x[1] == 168) && !(x[0] == 169 && x[1] == 254));
+            var probe = new TcpListener(new IPAddress(ip), 0);
+            probe.Start();
+            string host = "http://" + probe.LocalEndpoint;
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(host + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    var c = listener.GetContext();
+                    byte[] body = P2.Bytes(c.Request.Url.AbsolutePath);
+                    c.Response.StatusCode = body == null ? 404 : 200;
+                    c.Response.ContentType = "image/png";
+                    c.Response.OutputStream.Write(body ?? new byte[0]);
+                    c.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            return host;
+        });
 
         [Fact]
         public void Handlers_ResGzipRemoteImageAndImageManager()
@@ -211,22 +229,27 @@ namespace cyvaRa.Tests
             Assert.Contains(".top {", text);
             Assert.Contains("function svc(", text);
 
-            // an image from a URL on this machine: the site's own watermark
-            string answer = http.GetStringAsync("/getRemoteImage.ashx?upfile=" + E(Browser.Base + "/Images/logo.png")).Result;
+            // an image from another host: the site's own watermark served on this machine's outward address
+            string remote = RemoteHost.Value;
+            string answer = http.GetStringAsync("/getRemoteImage.ashx?upfile=" + E(remote + "/Images/logo.png")).Result;
             string url = Regex.Match(answer, "url:'([^']*)'").Groups[1].Value;
             Assert.Matches("^/Images/upload/\\d{4}-\\d\\d-\\d\\d/[0-9a-f-]{36}\\.png$", url);
             Assert.Equal(0x89, P2.Bytes(url)[0]);
             Assert.Contains(url + "ue_separate_ue", http.GetStringAsync("/imageManager.ashx?action=get").Result);
+            // the same image through the loopback address is not fetched
+            Assert.Contains("url:'error!'", http.GetStringAsync("/getRemoteImage.ashx?upfile=" + E(Browser.Base + "/Images/logo.png")).Result);
 
-            // several URLs: one entry each, in order, a refused one as error!
+            // several URLs: one entry each, in order, a refused or missing one as error!
             string small = BackOfficeTests.Upload();
-            answer = http.GetStringAsync("/getRemoteImage.ashx?upfile=" + E(Browser.Base + "/Images/logo.png" + "ue_separate_ue" + Browser.Base + "/a.txt" + "ue_separate_ue" + Browser.Base + small)).Result;
+            answer = http.GetStringAsync("/getRemoteImage.ashx?upfile=" + E(string.Join("ue_separate_ue", new[] { "/Images/logo.png", "/a.txt", "/Images/none.png", small }.Select(p => remote + p)))).Result;
             string[] urls = Regex.Split(Regex.Match(answer, "url:'([^']*)'").Groups[1].Value, "ue_separate_ue");
-            Assert.Equal(3, urls.Length);
+            Assert.Equal(4, urls.Length);
             Assert.Equal("error!", urls[1]);
+            Assert.Equal("error!", urls[2]);
+            Assert.Contains("tip:'远程图片抓取失败！'", answer);
             int Width(string u) => BinaryPrimitives.ReadInt32BigEndian(P2.Bytes(u).AsSpan(16));
             Assert.Equal(Width("/Images/logo.png"), Width(urls[0]));
-            Assert.Equal(4, Width(urls[2]));
+            Assert.Equal(4, Width(urls[3]));
 
             // a refused type answers its state, not an error page
             var mp = new MultipartFormDataContent { { new StringContent("1"), "dir" }, { new ByteArrayContent(Encoding.UTF8.GetBytes("text")), "upfile", "a.txt" } };
@@ -250,7 +273,8 @@ namespace cyvaRa.Tests
 
             string url = b.Service("TOPAPI", new { Appkey = "k1", Appsecret = "s1", SessionKey = "sk", method = "taobao.user.get", fields = "nick", parameters = E("nick=x&page=2") });
             Assert.StartsWith("http://gw.api.taobao.com/router/rest?", url);
-            var pairs = url.Split('?')[1].Split('&').Select(p => p.Split('=', 2)).ToList();
+            Assert.DoesNotContain(" ", url);
+            var pairs = url.Split('?')[1].Split('&').Select(p => p.Split('=', 2)).Select(p => new[] { p[0], WebUtility.UrlDecode(p[1]) }).ToList();
             Assert.Contains(pairs, p => p[0] == "page" && p[1] == "2");
             string signed = "s1" + string.Concat(pairs.Where(p => p[0] != "sign").Select(p => p[0] + p[1])) + "s1";
             Assert.Equal(Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(signed))), pairs.Single(p => p[0] == "sign")[1]);

@@ -10,7 +10,7 @@ namespace cyvaRa.Admin {
         public string errorMsg = "";
         public bool IsIE6_8 = false;
         protected void Page_Load(object sender, EventArgs e) {
-            if (!string.IsNullOrEmpty(Request["figureurl"]) && !string.IsNullOrEmpty(Request["nickname"])) {
+            if (Session["User"] != null && !string.IsNullOrEmpty(Request["figureurl"]) && !string.IsNullOrEmpty(Request["nickname"])) {
                 Session["User"] = Request["nickname"];
                 Session["UserImage"] = Request["figureurl"];
                 Response.Redirect("/Admin/Site/Default.aspx", true);
@@ -37,7 +37,7 @@ namespace cyvaRa.Admin {
                 return;
             }
             string check = checkcode.Text;
-            if (string.IsNullOrEmpty(check) || check.Length != 4 || check != Session["CheckCode"].ToString()) {
+            if (string.IsNullOrEmpty(check) || check.Length != 4 || check != Convert.ToString(Session["CheckCode"])) {
                 setErrorMsg("验证码错误");
                 return;
             }

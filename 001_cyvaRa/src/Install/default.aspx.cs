@@ -110,10 +110,16 @@ namespace cyvaRa.Install
                 ErrorMsg = "管理员邮箱6-50个字。";
                 return;
             }
+            //已安装：当前配置的数据库里已有网站设置
+            if (Global.Settings.Count > 0)
+            {
+                ErrorMsg = "系统已安装。";
+                return;
+            }
             #endregion
 
             //创建连接字符
-            string connectionString = "server=" + dbhost + ";database=master;uid=" + DBAccount + ";pwd=" + DBPWD;
+            string connectionString = new SqlConnectionStringBuilder { DataSource = dbhost, InitialCatalog = "master", UserID = DBAccount, Password = DBPWD }.ConnectionString;
             //创建数据库脚本
             string CMD = CreateDataBase(DBName);
             #region 创建数据库
@@ -128,7 +134,7 @@ namespace cyvaRa.Install
 
             #endregion
 
-            connectionString = "server=" + dbhost + ";database=" + DBName + ";uid=" + DBAccount + ";pwd=" + DBPWD;
+            connectionString = new SqlConnectionStringBuilder { DataSource = dbhost, InitialCatalog = DBName, UserID = DBAccount, Password = DBPWD }.ConnectionString;
             #region 创建表
 
             //创建表
@@ -268,12 +274,13 @@ LOG ON
             //清空连接字符串
             XElement cs = xe.Element("connectionStrings");
 
+            string providerString = new SqlConnectionStringBuilder { DataSource = _ServerAddress, InitialCatalog = _DBName, UserID = _DBAccount, Password = _DBPWD }.ConnectionString;
             //实体类的连接字符
-            XElement cyvaRaEntities = new XElement("add", new XAttribute("name", "cyvaRaEntities"), new XAttribute("connectionString", @"metadata=res://*/Data.cyvaRaModel.csdl|res://*/Data.cyvaRaModel.ssdl|res://*/Data.cyvaRaModel.msl;provider=System.Data.SqlClient;provider connection string=&quot;data source=" + _ServerAddress + ";initial catalog=" + _DBName + ";user id=" + _DBAccount + ";password=" + _DBPWD + ";MultipleActiveResultSets=True;App=EntityFramework&quot;"), new XAttribute("providerName", "System.Data.EntityClient"));
+            XElement cyvaRaEntities = new XElement("add", new XAttribute("name", "cyvaRaEntities"), new XAttribute("connectionString", @"metadata=res://*/Data.cyvaRaModel.csdl|res://*/Data.cyvaRaModel.ssdl|res://*/Data.cyvaRaModel.msl;provider=System.Data.SqlClient;provider connection string=&quot;" + providerString + ";MultipleActiveResultSets=True;App=EntityFramework&quot;"), new XAttribute("providerName", "System.Data.EntityClient"));
             //读写分离时的写连接字符
-            XElement DBInsert = new XElement("add", new XAttribute("name", "cyvaRa_Insert"), new XAttribute("connectionString", "server=" + _ServerAddress + ";database=" + _DBName + ";uid=" + _DBAccount + ";pwd=" + _DBPWD + ""), new XAttribute("providerName", "System.Data.SqlClient"));
+            XElement DBInsert = new XElement("add", new XAttribute("name", "cyvaRa_Insert"), new XAttribute("connectionString", providerString), new XAttribute("providerName", "System.Data.SqlClient"));
             //读写分离时的读连接字符
-            XElement DBSelect = new XElement("add", new XAttribute("name", "cyvaRa_Select"), new XAttribute("connectionString", "server=" + _ServerAddress + ";database=" + _DBName + ";uid=" + _DBAccount + ";pwd=" + _DBPWD + ""), new XAttribute("providerName", "System.Data.SqlClient"));
+            XElement DBSelect = new XElement("add", new XAttribute("name", "cyvaRa_Select"), new XAttribute("connectionString", providerString), new XAttribute("providerName", "System.Data.SqlClient"));
 
             cs.RemoveAll();
             cs.Add(cyvaRaEntities);

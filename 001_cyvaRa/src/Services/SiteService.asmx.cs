@@ -78,7 +78,7 @@ namespace cyvaRa.Services
 
             _Dic.Add("sign", sing);
 
-            string _Url = "http://gw.api.taobao.com/router/rest?" + string.Join("&", _Dic.Select(a => a.Key + "=" + a.Value).ToArray());
+            string _Url = "http://gw.api.taobao.com/router/rest?" + string.Join("&", _Dic.Select(a => a.Key + "=" + HttpUtility.UrlEncode(a.Value)).ToArray());
 
             return _Url;
         }
@@ -438,7 +438,7 @@ namespace cyvaRa.Services
                 //实例化Mail
                 Mail _Mail = new Mail(Global.Settings["MailUrl"], int.Parse(Global.Settings["MailPort"]), Global.Settings["MailAccount"], Global.Settings["MailPassword"]);
 
-                string _Body = "<h4>客户名称：" + LMName + "</h4><p>联系邮箱：" + LMEmail + "</p><p>联系电话：" + LMPhone + "</p><p>联系地址：" + LMAddress + "</p><p>" + LMMsg + "</p>";
+                string _Body = "<h4>客户名称：" + HttpUtility.HtmlEncode(LMName) + "</h4><p>联系邮箱：" + HttpUtility.HtmlEncode(LMEmail) + "</p><p>联系电话：" + HttpUtility.HtmlEncode(LMPhone) + "</p><p>联系地址：" + HttpUtility.HtmlEncode(LMAddress) + "</p><p>" + HttpUtility.HtmlEncode(LMMsg) + "</p>";
 
                 _Mail.SendMail("cyvaRa - 用户留言", _Body, "webmaster@mail.example");
 

@@ -159,8 +159,7 @@ namespace cyvaRa.Admin.Site
         }
 
         /// <summary>
-        /// Rebuilds config.xml from every banner, newest first; with no banners the file is left as
-        /// it was.
+        /// Rebuilds config.xml from every banner, newest first; with no banners it holds no slide.
         /// </summary>
         public void RenderBannerConfig()
         {
@@ -170,25 +169,22 @@ namespace cyvaRa.Admin.Site
                     orderby a.ID descending
                     select a).ToList<cyvaRa.Core.yy_Banner>();
             });
-            if (barr.Count > 0)
+            StringBuilder content = new StringBuilder();
+            foreach (cyvaRa.Core.yy_Banner md in barr)
             {
-                StringBuilder content = new StringBuilder();
-                foreach (cyvaRa.Core.yy_Banner md in barr)
-                {
-                    content.AppendLine("<slide>");
-                    content.AppendLine("<url>" + System.Security.SecurityElement.Escape(md.ImgPath) + "</url>");
-                    content.AppendLine("<link>" + System.Security.SecurityElement.Escape(md.Href) + "</link>");
-                    content.AppendLine("</slide>");
-                    // After each slide a transition is picked at random; Next's upper bound is
-                    // exclusive, so all four entries are reachable.
-                    content.AppendLine(this.RadomNode[Global.r.Next(0, this.RadomNode.Length)]);
-                }
-                string FilePath = base.Server.MapPath("~/Images/Banner/config.xml");
-                // false overwrites the whole file each time.
-                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(FilePath, false, System.Text.Encoding.UTF8))
-                {
-                    sw.Write("<?xml version=\"1.0\" encoding=\"utf-8\" ?><cu3er><settings><prev_button><defaults round_corners=\"5,5,5,5\"/><tweenOver tint=\"0xFFFFFF\" scaleX=\"1.1\" scaleY=\"1.1\"/><tweenOut tint=\"0x000000\" /></prev_button><prev_symbol><tweenOver tint=\"0x000000\" /></prev_symbol><next_button><defaults round_corners=\"5,5,5,5\"/>\t\t\t<tweenOver tint=\"0xFFFFFF\"  scaleX=\"1.1\" scaleY=\"1.1\"/><tweenOut tint=\"0x000000\" /></next_button><next_symbol><tweenOver tint=\"0x000000\" /></next_symbol></settings><slides>" + content.ToString() + "</slides></cu3er>");
-                }
+                content.AppendLine("<slide>");
+                content.AppendLine("<url>" + System.Security.SecurityElement.Escape(md.ImgPath) + "</url>");
+                content.AppendLine("<link>" + System.Security.SecurityElement.Escape(md.Href) + "</link>");
+                content.AppendLine("</slide>");
+                // After each slide a transition is picked at random; Next's upper bound is
+                // exclusive, so all four entries are reachable.
+                content.AppendLine(this.RadomNode[Global.r.Next(0, this.RadomNode.Length)]);
+            }
+            string FilePath = base.Server.MapPath("~/Images/Banner/config.xml");
+            // false overwrites the whole file each time.
+            using (System.IO.StreamWriter sw = new System.IO.StreamWriter(FilePath, false, System.Text.Encoding.UTF8))
+            {
+                sw.Write("<?xml version=\"1.0\" encoding=\"utf-8\" ?><cu3er><settings><prev_button><defaults round_corners=\"5,5,5,5\"/><tweenOver tint=\"0xFFFFFF\" scaleX=\"1.1\" scaleY=\"1.1\"/><tweenOut tint=\"0x000000\" /></prev_button><prev_symbol><tweenOver tint=\"0x000000\" /></prev_symbol><next_button><defaults round_corners=\"5,5,5,5\"/>\t\t\t<tweenOver tint=\"0xFFFFFF\"  scaleX=\"1.1\" scaleY=\"1.1\"/><tweenOut tint=\"0x000000\" /></next_button><next_symbol><tweenOver tint=\"0x000000\" /></next_symbol></settings><slides>" + content.ToString() + "</slides></cu3er>");
             }
         }
     }

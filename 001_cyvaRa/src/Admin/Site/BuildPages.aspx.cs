@@ -175,24 +175,25 @@ namespace cyvaRa.Admin.Site
 
             //新闻范围
             DateTime NewsInfo_S;
-            // The end bounds are compared inclusively with <=, so a date-only value such as
-            // 2020-12-31 stops at midnight at the start of that day.
+            // The end bounds are compared inclusively with <=; a date-only value such as
+            // 2020-12-31 is taken to the end of that day.
             DateTime NewsInfo_E;
 
             //产品范围
             DateTime ProductInfo_S;
             DateTime ProductInfo_E;
 
-            // If a setting is empty or unparsable, TryParse leaves the bound at DateTime.MinValue.
-            // For example, a start of 2020-01-01 with an empty end gives the filter CreateDate >=
-            // 2020-01-01 and <= MinValue.
+            // If a start setting is empty or unparsable, TryParse leaves the bound at DateTime.MinValue;
+            // such an end setting leaves the range open at DateTime.MaxValue.
             DateTime.TryParse(Global.Settings["Master_NewsInfo_StartTime"], out NewsInfo_S);
 
-            DateTime.TryParse(Global.Settings["Master_NewsInfo_EndTime"], out NewsInfo_E);
+            if (!DateTime.TryParse(Global.Settings["Master_NewsInfo_EndTime"], out NewsInfo_E)) { NewsInfo_E = DateTime.MaxValue; }
+            else if (!Global.Settings["Master_NewsInfo_EndTime"].Contains(":")) { NewsInfo_E = NewsInfo_E.AddDays(1).AddTicks(-1); }
 
             DateTime.TryParse(Global.Settings["Master_ProductInfo_StartTime"], out ProductInfo_S);
 
-            DateTime.TryParse(Global.Settings["Master_ProductInfo_EndTime"], out ProductInfo_E);
+            if (!DateTime.TryParse(Global.Settings["Master_ProductInfo_EndTime"], out ProductInfo_E)) { ProductInfo_E = DateTime.MaxValue; }
+            else if (!Global.Settings["Master_ProductInfo_EndTime"].Contains(":")) { ProductInfo_E = ProductInfo_E.AddDays(1).AddTicks(-1); }
 
 
             // Page_Load runs before this handler on postback, so SkinId is already resolved here
