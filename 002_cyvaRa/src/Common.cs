@@ -66,7 +66,7 @@ namespace cyvaRa
             {
                 using (Bitmap sbitmap = new Bitmap(img))
                 {
-                    ImageCodecInfo gifInfo = ImageCodecInfo.GetImageEncoders()[0];
+                    ImageCodecInfo gifInfo = ImageCodecInfo.GetImageEncoders().First(a => a.FormatID == ImageFormat.Jpeg.Guid);
                     System.Drawing.Imaging.Encoder quality_encoder = System.Drawing.Imaging.Encoder.Quality;
                     EncoderParameters ep = new EncoderParameters(1);
                     EncoderParameter p1 = new EncoderParameter(quality_encoder, quality);

@@ -270,6 +270,7 @@ namespace cyvaRa.Tests
             Assert.Contains(title, b.Service("Request_Encoding", new { RequestUrl = E(page), EncodingType = "utf-8", PostData = "" }));
             // Request_Content checks for "http://" before decoding: it takes the address as it is
             Assert.Equal(title, b.ServiceJson("Request_Content", new { RequestUrl = page }).GetProperty("title").GetString());
+            Assert.Equal("", b.ServiceJson("Request_Content", new { RequestUrl = Browser.Base + "/Res.ashx?f=/Styles/admin.css" }).GetProperty("title").GetString());
 
             string url = b.Service("TOPAPI", new { Appkey = "k1", Appsecret = "s1", SessionKey = "sk", method = "taobao.user.get", fields = "nick", parameters = E("nick=x&page=2") });
             Assert.StartsWith("http://gw.api.taobao.com/router/rest?", url);

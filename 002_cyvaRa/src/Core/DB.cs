@@ -62,7 +62,7 @@ namespace cyvaRa.Core
             }
             var doc = new HtmlDocument();
             doc.LoadHtml(result);
-            var title = doc.DocumentNode.SelectSingleNode("//title").InnerText.Trim();
+            var title = doc.DocumentNode.SelectSingleNode("//title")?.InnerText.Trim() ?? string.Empty;
             string description = string.Empty;
             string keywords = string.Empty;
             string name;
@@ -95,7 +95,7 @@ namespace cyvaRa.Core
                     catch { }
                 }
             }
-            var bodyContent = doc.DocumentNode.SelectSingleNode("//body").InnerText;
+            var bodyContent = doc.DocumentNode.SelectSingleNode("//body")?.InnerText ?? string.Empty;
             var data = new { title = title, keywords = keywords, description = description, bodyContent = bodyContent };
             return JsonConvert.SerializeObject(data);
         }
@@ -189,7 +189,7 @@ namespace cyvaRa.Core
                     {
                         if (!temp.ContainsKey(item.Title))
                             temp.Add(item.Title, new List<long[]>());
-                        temp[item.Title].Add(new long[] { 7 + j, item.Data.Where(a => (DateTime.Now - a.CreateTime).Days == -j).LongCount() });
+                        temp[item.Title].Add(new long[] { 7 + j, item.Data.Where(a => (DateTime.Today - a.CreateTime.Date).Days == -j).LongCount() });
                     }
                 }
             }
