@@ -67,6 +67,7 @@ namespace cyvaRa.Install
                 CanRead = true;
             }
             catch { CanRead = false; }
+            try { File.Delete(filePath); } catch { }
 
             return CanRead && CanWrite;
         }
