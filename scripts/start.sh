@@ -27,7 +27,7 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; then
 fi
 
 rm -rf "$RUN"; mkdir -p "$RUN"
-cp -r 001_cyvaRa/src "$RUN/site"
+cp -r cyvaRa "$RUN/site"
 rm -rf "$RUN/site/obj"
 cat > "$RUN/nginx.conf" <<CONF
 daemon off;
