@@ -66,14 +66,14 @@ namespace cyvaRa
             {
                 using (Bitmap sbitmap = new Bitmap(img))
                 {
-                    ImageCodecInfo gifInfo = ImageCodecInfo.GetImageEncoders().First(a => a.FormatID == ImageFormat.Jpeg.Guid);
+                    ImageCodecInfo jpegCodec = ImageCodecInfo.GetImageEncoders().First(a => a.FormatID == ImageFormat.Jpeg.Guid);
                     System.Drawing.Imaging.Encoder quality_encoder = System.Drawing.Imaging.Encoder.Quality;
                     EncoderParameters ep = new EncoderParameters(1);
                     EncoderParameter p1 = new EncoderParameter(quality_encoder, quality);
                     ep.Param[0] = p1;
                     using (MemoryStream ms = new MemoryStream())
                     {
-                        sbitmap.Save(ms, gifInfo, ep);
+                        sbitmap.Save(ms, jpegCodec, ep);
                         ep.Dispose();
                         p1.Dispose();
                         return ms.ToArray();
@@ -88,9 +88,9 @@ namespace cyvaRa
         {
             try
             {
-                HttpCookie _F = new HttpCookie(key, val);
-                _F.Expires = DateTime.Now.AddDays(day);
-                HttpContext.Current.Response.Cookies.Add(_F);
+                HttpCookie cookie = new HttpCookie(key, val);
+                cookie.Expires = DateTime.Now.AddDays(day);
+                HttpContext.Current.Response.Cookies.Add(cookie);
             }
             catch
             {
@@ -101,9 +101,7 @@ namespace cyvaRa
         {
             try
             {
-                var oo = HttpContext.Current.Request.Cookies[key];
-
-                return oo;
+                return HttpContext.Current.Request.Cookies[key];
             }
             catch
             {
@@ -137,8 +135,8 @@ namespace cyvaRa
             {
                 return;
             }
-            DB _B = new DB();
-            _B.BuildTask_Add(PageID, DataIDs.Serialize_Json(),DataIDs.Length);
+            DB _DB = new DB();
+            _DB.BuildTask_Add(PageID, DataIDs.Serialize_Json(),DataIDs.Length);
 
         }
 
@@ -154,7 +152,7 @@ namespace cyvaRa
             IDictionary<string, object> expando = new ExpandoObject();
             foreach (PropertyDescriptor property in TypeDescriptor.GetProperties(value.GetType()))
                 expando.Add(property.Name, property.GetValue(value));
-            return expando as ExpandoObject;
+            return expando;
         }
 
        
@@ -194,7 +192,6 @@ namespace cyvaRa
         /// <returns></returns>
         public static T DeSerialize_Json<T>(this string obj)
         {
-            JsonSerializerSettings _setting = new JsonSerializerSettings();
             return JsonConvert.DeserializeObject<T>(obj);
         }
 

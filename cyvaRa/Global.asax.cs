@@ -21,16 +21,16 @@ namespace cyvaRa
 
         public static HttpServerUtility _Server = null;
 
-        private static Random _r = null;
-        public static Random r
+        private static Random _Random = null;
+        public static Random Random
         {
             get
             {
-                if (_r == null)
+                if (_Random == null)
                 {
-                    _r = new Random();
+                    _Random = new Random();
                 }
-                return _r;
+                return _Random;
             }
         }
 

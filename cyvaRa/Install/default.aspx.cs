@@ -241,7 +241,7 @@ LOG ON
         /// <returns></returns>
         private string[] DefaultDataCMD()
         {
-            string[] arr ={
+            return new string[] {
                               @"INSERT INTO yy_News_Type VALUES ('公司新闻',0,getdate())",
                               @"INSERT INTO yy_Product_Type  VALUES ('公司产品',0,getdate())",
                               @"INSERT INTO yy_SiteSetting VALUES ('watermark','水印图片','/Images/logo.png')",
@@ -265,7 +265,6 @@ LOG ON
                               @"INSERT INTO yy_SiteSetting VALUES ('TopLinks','后台顶部连接集合','[{ id: 1, pId: 0, name:""系统首页"",url:""#"",target:""_self""},{ id: 2, pId: 0, name:""企业邮箱"",url:""#"",target:""_self""},{ id: 3, pId: 0, name:""网站统计"",url:""#"",target:""_self""}]')",
                             "INSERT INTO yy_SinglePage VALUES('关于我们','',GETDATE())","INSERT INTO yy_SinglePage VALUES('联系我们','',GETDATE())"
                           };
-            return arr;
         }
 
         private void ResetWebConfigDatabaseNode(string _ServerAddress, string _DBAccount, string _DBPWD, string _DBName)

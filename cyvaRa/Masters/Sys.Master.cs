@@ -10,7 +10,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Collections.Generic;
 using cyvaRa.Core;
-using System.Data.Entity.Core.Objects;
 
 namespace cyvaRa.Masters
 {
@@ -43,8 +42,7 @@ namespace cyvaRa.Masters
             //读取用户创建的单页面名称
             Common.DBAction(delegate(cyvaRaEntities db)
             {
-                ObjectSet<yy_SinglePage> o = db.yy_SinglePage;
-                var linkModels = o.Select(d => new { ID = d.ID, Name = d.PageName }).ToList();
+                var linkModels = db.yy_SinglePage.Select(d => new { ID = d.ID, Name = d.PageName }).ToList();
 
                 foreach (var m in linkModels)
                 {
@@ -64,7 +62,7 @@ namespace cyvaRa.Masters
             }
             var pNodes = TopLinks.Where(a => a.pId == 0).ToList();
 
-            sb.Append("<ul class=\"nav\">");;
+            sb.Append("<ul class=\"nav\">");
             foreach (var pnode in pNodes)
             {
                 List<LinkItem> Nodes = TopLinks.Where(a => a.pId == pnode.id).ToList();

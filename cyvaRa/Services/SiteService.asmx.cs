@@ -68,15 +68,15 @@ namespace cyvaRa.Services
 
             System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
 
-            string _SingTemp = Appsecret + string.Join("", _Dic.Select(a => a.Key + a.Value).ToArray()) + Appsecret;
+            string _SignTemp = Appsecret + string.Join("", _Dic.Select(a => a.Key + a.Value).ToArray()) + Appsecret;
 
-            byte[] arrayb = System.Text.Encoding.UTF8.GetBytes(_SingTemp);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(_SignTemp);
 
-            byte[] arrayc = md5.ComputeHash(arrayb);
+            byte[] hash = md5.ComputeHash(bytes);
 
-            string sing = string.Join("", arrayc.Select(a => a.ToString("X2")).ToArray());
+            string sign = string.Join("", hash.Select(a => a.ToString("X2")).ToArray());
 
-            _Dic.Add("sign", sing);
+            _Dic.Add("sign", sign);
 
             string _Url = "http://gw.api.taobao.com/router/rest?" + string.Join("&", _Dic.Select(a => a.Key + "=" + HttpUtility.UrlEncode(a.Value)).ToArray());
 

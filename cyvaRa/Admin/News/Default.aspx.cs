@@ -37,11 +37,11 @@ namespace cyvaRa.Admin.News
                 // A "t" of 0 means no category filter.
                 t = 0;
             }
-            Common.DBAction(bg);
+            Common.DBAction(LoadList);
             pageCount = DataCount % 10 == 0 ? DataCount / 10 : DataCount / 10 + 1;
         }
         //查询并返回数据
-        void bg(cyvaRaEntities db)
+        void LoadList(cyvaRaEntities db)
         {
             //新闻类型
             NewTypes = Common.ToDynamicList((from a in db.yy_News_Type orderby a.ID descending select new { ID = a.ID, Name = a.Name }).ToList());

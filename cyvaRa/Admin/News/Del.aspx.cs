@@ -36,13 +36,13 @@ namespace cyvaRa.Admin.News
             // by it.
             Common.DBAction(db =>
             {
-                var Emps = (from item in db.yy_News
+                var news = (from item in db.yy_News
                             where item.ID == _NewsID
                             select item).FirstOrDefault();
                 // An id with no matching row is ignored without an error.
-                if (Emps != null)
+                if (news != null)
                 {
-                    db.DeleteObject(Emps);
+                    db.DeleteObject(news);
                     db.SaveChanges();
                 }
             });

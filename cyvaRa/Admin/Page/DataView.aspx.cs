@@ -42,7 +42,7 @@ namespace cyvaRa.Admin.Page
 					this.dt = ds.Tables [0];
 				}
 			} catch (Exception ex) {
-				this.errorMsg = ex.Message.ToString ();
+				this.errorMsg = ex.Message;
 			}
 		}
 

@@ -14,10 +14,10 @@ namespace cyvaRa.Admin.Page
 
         protected void Page_Load (object sender, EventArgs e)
         {
-            LoadComplete += EditNews_LoadComplete;
+            LoadComplete += SinglePage_LoadComplete;
         }
 		
-        private void EditNews_LoadComplete(object sender, EventArgs e)
+        private void SinglePage_LoadComplete(object sender, EventArgs e)
         {
             if (!int.TryParse(Request.QueryString["id"], out _ID))
             {

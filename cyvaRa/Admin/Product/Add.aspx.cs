@@ -65,20 +65,20 @@ namespace cyvaRa.Admin.Product
                 }
 
                 //对产品分类进行排序
-                string[] arr = ServerTypeIDs.Value.Split(',');
-                List<long> tt = new List<long>();
-                foreach (var item in arr)
+                string[] TypeIDsAry = ServerTypeIDs.Value.Split(',');
+                List<long> TypeIDsLst = new List<long>();
+                foreach (var item in TypeIDsAry)
                 {
                     try
                     {
-                        tt.Add(long.Parse(item));
+                        TypeIDsLst.Add(long.Parse(item));
                     }
                     catch { }
                 }
                 // Entries that fail to parse as numbers are silently dropped. The rest are sorted
                 // and wrapped in commas, so "3,1,x" becomes ",1,3,". Writing this back keeps the
                 // normalised list in the field if the page posts back with an error.
-                ServerTypeIDs.Value = "," + string.Join(",", tt.OrderBy(a => a).ToArray()) + ",";
+                ServerTypeIDs.Value = "," + string.Join(",", TypeIDsLst.OrderBy(a => a).ToArray()) + ",";
 
                 int _ShowIndex = 0;
                 // A blank or non-numeric order does not block saving. It falls back to 0.

@@ -30,10 +30,10 @@ namespace cyvaRa.Admin.Product
             if (!int.TryParse(Request.QueryString["t"], out t)) t = 0;
             Common.DBAction((db) =>
             {
-                List<cyvaRa.Core.yy_Product_Type> pt = db.yy_Product_Type.ToList<cyvaRa.Core.yy_Product_Type>();
-                foreach (var t in pt)
+                List<cyvaRa.Core.yy_Product_Type> types = db.yy_Product_Type.ToList();
+                foreach (var type in types)
                 {
-                    PctTypes.Append("<li><a href=\"default.aspx?t=" + t.ID + "\">" + t.Name + "</a></li>");
+                    PctTypes.Append("<li><a href=\"default.aspx?t=" + type.ID + "\">" + type.Name + "</a></li>");
                 }
                 string _t = "," + t + ",";
                 DataCount = db.yy_Product.Where(a => t == 0 || a.TypeIDs.Contains(_t)).Select(a => 1).Count();

@@ -35,14 +35,14 @@ namespace cyvaRa.Admin.Product
 
             Common.DBAction((db) =>
             {
-                var ProductList = db.yy_Product.FirstOrDefault(a => a.ID == _ProductID);
-                if (ProductList != null && File.Exists(HttpContext.Current.Server.MapPath("~" + ProductList.DefaultImg)))
+                var product = db.yy_Product.FirstOrDefault(a => a.ID == _ProductID);
+                if (product != null && File.Exists(HttpContext.Current.Server.MapPath("~" + product.DefaultImg)))
                 {
-                    File.Delete(HttpContext.Current.Server.MapPath("~" + ProductList.DefaultImg));
+                    File.Delete(HttpContext.Current.Server.MapPath("~" + product.DefaultImg));
                 }
-                if (ProductList != null)
+                if (product != null)
                 {
-                    db.DeleteObject(ProductList);
+                    db.DeleteObject(product);
                     db.SaveChanges();
                 }
             });

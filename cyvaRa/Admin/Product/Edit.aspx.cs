@@ -66,8 +66,8 @@ namespace cyvaRa.Admin.Product
                     return;
                 }
 
-                string _KeyWrods = KeyWords.Text;
-                if (string.IsNullOrEmpty(_KeyWrods))
+                string _KeyWords = KeyWords.Text;
+                if (string.IsNullOrEmpty(_KeyWords))
                 {
                     this.errorMsg = "产品关键字不能为空！";
                     return;
@@ -117,8 +117,8 @@ namespace cyvaRa.Admin.Product
 
                 int _OnSale = OnSale.Checked ? 1 : 0;
 
-                string _InFO = Info.Text;
-                if (string.IsNullOrEmpty(_InFO))
+                string _Info = Info.Text;
+                if (string.IsNullOrEmpty(_Info))
                 {
                     this.errorMsg = "产品详情不能为空！";
                     return;
@@ -152,7 +152,7 @@ namespace cyvaRa.Admin.Product
                     {                        
                         p.Title = _Title;
 
-                        p.KeyWords = _KeyWrods;
+                        p.KeyWords = _KeyWords;
 
                         // A display order of -1 means "use the product's own ID"; unparsable text
                         // was already turned into 0.
@@ -171,7 +171,7 @@ namespace cyvaRa.Admin.Product
                         p.ImgList = String.Join(",", ImgList.Where(a => a.Src.ToString() != p.DefaultImg).Select(a => a.Src.ToString()).ToArray());
                         p.Price = _Price;
                         p.Summary = _Summary;
-                        p.Info = _InFO;                        
+                        p.Info = _Info;                        
                         p.OnSale = _OnSale;
 
 

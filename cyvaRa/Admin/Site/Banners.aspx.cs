@@ -35,28 +35,28 @@ namespace cyvaRa.Admin.Site
             // delete but still redirects.
             if (Request.QueryString["action"] == "del" && !string.IsNullOrEmpty(Request.QueryString["id"]))
             {
-                int OldPath;
-                if (int.TryParse(Request.QueryString["id"], out OldPath))
+                int BannerID;
+                if (int.TryParse(Request.QueryString["id"], out BannerID))
                 {
                     Common.DBAction(delegate (cyvaRa.Core.cyvaRaEntities db) {
-                        cyvaRa.Core.yy_Banner Fmodel = (from a in db.yy_Banner
-                            where a.ID == OldPath
+                        cyvaRa.Core.yy_Banner banner = (from a in db.yy_Banner
+                            where a.ID == BannerID
                             select a).FirstOrDefault();
-                        if (Fmodel != null)
+                        if (banner != null)
                         {
                             // The image is removed before the row; a failed file delete is
                             // swallowed so the row and the slideshow entry still go.
-                            if (System.IO.File.Exists(base.Server.MapPath("~" + Fmodel.ImgPath)))
+                            if (System.IO.File.Exists(base.Server.MapPath("~" + banner.ImgPath)))
                             {
                                 try
                                 {
-                                    System.IO.File.Delete(base.Server.MapPath("~" + Fmodel.ImgPath));
+                                    System.IO.File.Delete(base.Server.MapPath("~" + banner.ImgPath));
                                 }
                                 catch
                                 {
                                 }
                             }
-                            db.DeleteObject(Fmodel);
+                            db.DeleteObject(banner);
                             db.SaveChanges();
                         }
                     });
@@ -70,7 +70,7 @@ namespace cyvaRa.Admin.Site
             Common.DBAction(delegate (cyvaRa.Core.cyvaRaEntities db) {
                 this.DBView = (from a in db.yy_Banner
                     orderby a.ID descending
-                    select a).ToList<cyvaRa.Core.yy_Banner>();
+                    select a).ToList();
             });
         }
 
@@ -82,10 +82,10 @@ namespace cyvaRa.Admin.Site
         {
             if (this.FileUpload1.HasFile)
             {
-                string[] strArray = new string[] { ".jpg", ".png", ".gif", ".jpeg" };
+                string[] allowType = new string[] { ".jpg", ".png", ".gif", ".jpeg" };
                 // The extension comparison is case-insensitive, but the saved name keeps the
                 // uploaded casing.
-                if (strArray.Contains<string>(System.IO.Path.GetExtension(this.FileUpload1.FileName).ToLowerInvariant()))
+                if (allowType.Contains(System.IO.Path.GetExtension(this.FileUpload1.FileName).ToLowerInvariant()))
                 {
                     string _BannerHref = this.BannerHref.Text;
                     if (!string.IsNullOrEmpty(_BannerHref))
@@ -111,14 +111,14 @@ namespace cyvaRa.Admin.Site
                                 _Name = Guid.NewGuid().ToString() + System.IO.Path.GetExtension(SavePath);
                                 string SavePath2 = TdirPath + @"\" + _Name;
                                 cyvaRa.Core.Watermark.AddImageSignPic(_src, SavePath2, iconPath, 5, 100, 6);
-                                // Deleting the upload while _src still holds it from
-                                // Image.FromFile can fail, because that call keeps the file open.
+                                // AddImageSignPic disposes _src, which Image.FromFile kept open, so the
+                                // upload can be deleted.
                                 System.IO.File.Delete(SavePath);
                             }
                             Common.DBAction(delegate (cyvaRa.Core.cyvaRaEntities db) {
                                 cyvaRa.Core.yy_Banner model = new cyvaRa.Core.yy_Banner {
                                     Title = _BannerTitle,
-                                    CreateDate = new DateTime?(DateTime.Now),
+                                    CreateDate = DateTime.Now,
                                     Href = _BannerHref,
                                     ImgPath = "/Images/Banner/" + _Name
                                 };
@@ -163,22 +163,22 @@ namespace cyvaRa.Admin.Site
         /// </summary>
         public void RenderBannerConfig()
         {
-            List<cyvaRa.Core.yy_Banner> barr = new List<cyvaRa.Core.yy_Banner>();
+            List<cyvaRa.Core.yy_Banner> banners = new List<cyvaRa.Core.yy_Banner>();
             Common.DBAction(delegate (cyvaRa.Core.cyvaRaEntities db) {
-                barr = (from a in db.yy_Banner
+                banners = (from a in db.yy_Banner
                     orderby a.ID descending
-                    select a).ToList<cyvaRa.Core.yy_Banner>();
+                    select a).ToList();
             });
             StringBuilder content = new StringBuilder();
-            foreach (cyvaRa.Core.yy_Banner md in barr)
+            foreach (cyvaRa.Core.yy_Banner banner in banners)
             {
                 content.AppendLine("<slide>");
-                content.AppendLine("<url>" + System.Security.SecurityElement.Escape(md.ImgPath) + "</url>");
-                content.AppendLine("<link>" + System.Security.SecurityElement.Escape(md.Href) + "</link>");
+                content.AppendLine("<url>" + System.Security.SecurityElement.Escape(banner.ImgPath) + "</url>");
+                content.AppendLine("<link>" + System.Security.SecurityElement.Escape(banner.Href) + "</link>");
                 content.AppendLine("</slide>");
                 // After each slide a transition is picked at random; Next's upper bound is
                 // exclusive, so all four entries are reachable.
-                content.AppendLine(this.RadomNode[Global.r.Next(0, this.RadomNode.Length)]);
+                content.AppendLine(this.RadomNode[Global.Random.Next(0, this.RadomNode.Length)]);
             }
             string FilePath = base.Server.MapPath("~/Images/Banner/config.xml");
             // false overwrites the whole file each time.

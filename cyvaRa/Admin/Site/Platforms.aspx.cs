@@ -67,7 +67,7 @@ namespace cyvaRa.Admin.Site
             
             Common.DBAction(db =>
             {
-                var oi = new Core.yy_Platforms()
+                var platform = new Core.yy_Platforms()
                 {
                     Name = TextBox1.Text,
                     Link = TextBox2.Text,
@@ -75,7 +75,7 @@ namespace cyvaRa.Admin.Site
                     CreateDate = DateTime.Now
                 };
                 
-                db.AddToyy_Platforms(oi);
+                db.AddToyy_Platforms(platform);
                 db.SaveChanges();
             });
 
