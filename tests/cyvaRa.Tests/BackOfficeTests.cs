@@ -10,19 +10,19 @@ using Xunit;
 
 namespace cyvaRa.Tests
 {
-    /// <summary>Issue 5: login, captcha, layout, home, news and products, used through their pages.</summary>
+    /// <summary>Login, captcha, layout, home, news and products, used through their pages.</summary>
     public class BackOfficeTests
     {
         static readonly string Tag = DateTime.Now.ToString("HHmmssfff");
 
         /// <summary>Runs T-SQL through Admin/Page/DataView.aspx (rows no page writes: statistics, single pages); the first row's cells joined by "|".</summary>
-        static string Sql(string sql) { lock (Dba) return string.Join("|", P2.Sql(Dba.Value, sql).FirstOrDefault() ?? new string[0]); }
+        static string Sql(string sql) { lock (Dba) return string.Join("|", Helpers.Sql(Dba.Value, sql).FirstOrDefault() ?? new string[0]); }
         static readonly Lazy<Browser> Dba = new Lazy<Browser>(Site.Admin);
 
         /// <summary>Uploads a small PNG through imageUp.ashx as the editor page does; returns the saved url.</summary>
         internal static string Upload()
         {
-            var mp = new MultipartFormDataContent { { new StringContent("1"), "dir" }, { new ByteArrayContent(P2.Png), "upfile", "a.png" } };
+            var mp = new MultipartFormDataContent { { new StringContent("1"), "dir" }, { new ByteArrayContent(Helpers.Png), "upfile", "a.png" } };
             string t = new HttpClient { BaseAddress = new Uri(Browser.Base) }.PostAsync("/imageUp.ashx", mp).Result.Content.ReadAsStringAsync().Result;
             Assert.Contains("'state':'SUCCESS'", t);
             return Regex.Match(t, "'url':'([^']*)'").Groups[1].Value;
@@ -233,7 +233,7 @@ namespace cyvaRa.Tests
             {
                 var f = Item("News", "新闻校验" + Tag); f[field] = value;
                 b.Submit("/Admin/News/Add.aspx", "subBtn", f);
-                return P2.Error(b.Html);
+                return Helpers.Error(b.Html);
             }
             Assert.Equal("新闻标题不得为空！", Try("PTitle", ""));
             Assert.Equal("新闻标题最多50个字。", Try("PTitle", new string('长', 51)));
@@ -254,7 +254,7 @@ namespace cyvaRa.Tests
             {
                 var f = Item("Product", "产品校验" + Tag); f[field] = value;
                 b.Submit("/Admin/Product/Add.aspx", "subBtn", f);
-                return P2.Error(b.Html);
+                return Helpers.Error(b.Html);
             }
             Assert.Equal("产品名称不能为空！", Try("PTitle", ""));
             Assert.Equal("产品标题最多50个字。", Try("PTitle", new string('长', 51)));

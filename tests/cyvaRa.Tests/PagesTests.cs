@@ -13,8 +13,8 @@ using Xunit;
 
 namespace cyvaRa.Tests
 {
-    /// <summary>Shared by the tests of back office part 2.</summary>
-    static class P2
+    /// <summary>Helpers shared by the tests.</summary>
+    static class Helpers
     {
         public static readonly string Tag = DateTime.Now.ToString("HHmmssfff");
         /// <summary>A 4x4 red PNG.</summary>
@@ -68,8 +68,8 @@ namespace cyvaRa.Tests
 
     public class PagesTests
     {
-        static readonly string Tag = P2.Tag;
-        static string E(string s) => P2.E(s);
+        static readonly string Tag = Helpers.Tag;
+        static string E(string s) => Helpers.E(s);
 
         static object PageArgs(string name, string code, string path, int kind = 0) => new
         {
@@ -97,7 +97,7 @@ namespace cyvaRa.Tests
             Assert.Contains("&lt;p&gt;第二版 " + Tag, b.Get("/Admin/Page/Edit.aspx?id=" + id));
 
             Assert.Equal("1", b.Service("Page_Build", new { PageID = id, DataID = 0L }));
-            Assert.True(P2.Until(() => P2.Fetch(path + ".html") == "<p>第二版 " + Tag + "</p>"), "the page built from the template");
+            Assert.True(Helpers.Until(() => Helpers.Fetch(path + ".html") == "<p>第二版 " + Tag + "</p>"), "the page built from the template");
             Assert.Equal("1", b.Service("Page_Delete", new { pageID = id }));
             Assert.DoesNotContain(name, b.Service("Page_Get", new { pageIndex = 0, showLength = 1000, typeID = 1 }));
         }
@@ -129,14 +129,14 @@ namespace cyvaRa.Tests
             var b = Site.Admin();
             var ms = new MemoryStream();
             using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            using (var w = new StreamWriter(zip.CreateEntry("p2" + Tag + "/css/site.css").Open()))
+            using (var w = new StreamWriter(zip.CreateEntry("skin" + Tag + "/css/site.css").Open()))
                 w.Write("body { color: red; }");
             b.Submit("/Admin/Page/Types.aspx", "import", null, "FileUpload1", "skin.zip", ms.ToArray());
-            Assert.Equal("导入成功。", P2.Error(b.Html));
-            Assert.Equal("body { color: red; }", P2.Fetch("/Skin/p2" + Tag + "/css/site.css"));
+            Assert.Equal("导入成功。", Helpers.Error(b.Html));
+            Assert.Equal("body { color: red; }", Helpers.Fetch("/Skin/skin" + Tag + "/css/site.css"));
 
             b.Submit("/Admin/Page/Types.aspx", "import", null, "FileUpload1", "skin.txt", ms.ToArray());
-            Assert.Equal("文件为空或不是.zip格式。", P2.Error(b.Html));
+            Assert.Equal("文件为空或不是.zip格式。", Helpers.Error(b.Html));
         }
 
         [Fact]
@@ -152,14 +152,14 @@ namespace cyvaRa.Tests
             Assert.Equal(3, Task().GetProperty("Status").GetInt32());
             Assert.Contains("停止了任务", Task().GetProperty("BuildHistory").GetString());
             Assert.Equal("1", b.Service("Page_Task_Start", new { _TaskID = id }));
-            Assert.True(P2.Until(() => Task().GetProperty("Status").GetInt32() == 2), "the restarted task ends");
+            Assert.True(Helpers.Until(() => Task().GetProperty("Status").GetInt32() == 2), "the restarted task ends");
             Assert.True(Task().GetProperty("BuildCount").GetInt64() >= Task().GetProperty("TotalCount").GetInt64());
-            Assert.Contains("<h1>联系我们</h1>", P2.Fetch("/contact.html"));
+            Assert.Contains("<h1>联系我们</h1>", Helpers.Fetch("/contact.html"));
             Assert.Contains("id=\"tasks\"", b.Get("/Admin/Page/BuildSchedule.aspx"));
 
             // a news detail task whose news item is gone ends at 3 with the error in its history
             b.Get("/Admin/Page/Builder.aspx?id=7&dataid=999999999");
-            Assert.True(P2.Until(() => Task().GetProperty("Status").GetInt32() > 1), "the failing task ends");
+            Assert.True(Helpers.Until(() => Task().GetProperty("Status").GetInt32() > 1), "the failing task ends");
             Assert.Equal(3, Task().GetProperty("Status").GetInt32());
             Assert.Contains("新闻不存在 (ID=999999999)", Task().GetProperty("BuildHistory").GetString());
         }
@@ -169,15 +169,15 @@ namespace cyvaRa.Tests
         {
             var b = Site.Admin();
             // detail pages are built for the news and products since the start dates Install sets (2013-09-01), with no end date set
-            P2.Sql(b, "UPDATE yy_SiteSetting SET Value = '' WHERE ConfigKey IN ('Master_NewsInfo_EndTime', 'Master_ProductInfo_EndTime')");
-            P2.Restart(b);
+            Helpers.Sql(b, "UPDATE yy_SiteSetting SET Value = '' WHERE ConfigKey IN ('Master_NewsInfo_EndTime', 'Master_ProductInfo_EndTime')");
+            Helpers.Restart(b);
             b = Site.Admin();
-            P2.Sql(b, "INSERT INTO yy_News (Title, Summary, Info, KeyWords, TypeIDs, ShowIndex, IsShow, LookCount, DefaultImg, ImgList, CreateDate) VALUES "
+            Helpers.Sql(b, "INSERT INTO yy_News (Title, Summary, Info, KeyWords, TypeIDs, ShowIndex, IsShow, LookCount, DefaultImg, ImgList, CreateDate) VALUES "
                 + string.Join(",", Enumerable.Range(1, 12).Select(i => $"(N'新闻{Tag}_{i}', N'摘要', N'<p>正文{Tag}_{i}</p>', N'', N'', 0, 1, 0, N'', N'[]', '2013-09-05')")));
-            P2.Sql(b, "INSERT INTO yy_Product (Title, Summary, Info, KeyWords, TypeIDs, ShowIndex, OnSale, LookCount, DefaultImg, ImgList, CreateDate, Price) VALUES "
+            Helpers.Sql(b, "INSERT INTO yy_Product (Title, Summary, Info, KeyWords, TypeIDs, ShowIndex, OnSale, LookCount, DefaultImg, ImgList, CreateDate, Price) VALUES "
                 + $"(N'产品{Tag}', N'摘要', N'<p>产品正文{Tag}</p>', N'', N'1', 0, 1, 0, N'', N'[]', '2013-09-05', 99.50)");
-            string news = P2.Sql(b, $"SELECT ID FROM yy_News WHERE Title = N'新闻{Tag}_12'").Single()[0];
-            string product = P2.Sql(b, $"SELECT ID FROM yy_Product WHERE Title = N'产品{Tag}'").Single()[0];
+            string news = Helpers.Sql(b, $"SELECT ID FROM yy_News WHERE Title = N'新闻{Tag}_12'").Single()[0];
+            string product = Helpers.Sql(b, $"SELECT ID FROM yy_Product WHERE Title = N'产品{Tag}'").Single()[0];
 
             b.Get("/Admin/Site/BuildPages.aspx?s=1");
             Assert.Contains("/news/list.html", b.Html);
@@ -185,27 +185,27 @@ namespace cyvaRa.Tests
             b.Submit(null, "subBtn");
             Assert.Contains("生成成功", b.Html);
 
-            Assert.True(P2.Until(() => P2.Fetch("/news/" + news + ".html")?.Contains($"<div><p>正文{Tag}_12</p></div>") == true), "news detail");
-            Assert.True(P2.Until(() => P2.Fetch("/product/" + product + ".html")?.Contains("<p>99.50</p>") == true), "product detail");
-            Assert.True(P2.Until(() => P2.Fetch("/news/list_2.html")?.Contains($">新闻{Tag}_1</a>") == true), "second list page");
-            string first = P2.Fetch("/news/list.html"), second = P2.Fetch("/news/list_2.html");
+            Assert.True(Helpers.Until(() => Helpers.Fetch("/news/" + news + ".html")?.Contains($"<div><p>正文{Tag}_12</p></div>") == true), "news detail");
+            Assert.True(Helpers.Until(() => Helpers.Fetch("/product/" + product + ".html")?.Contains("<p>99.50</p>") == true), "product detail");
+            Assert.True(Helpers.Until(() => Helpers.Fetch("/news/list_2.html")?.Contains($">新闻{Tag}_1</a>") == true), "second list page");
+            string first = Helpers.Fetch("/news/list.html"), second = Helpers.Fetch("/news/list_2.html");
             Assert.Contains($"<a href=\"/news/{news}.html\">新闻{Tag}_12</a>", first);
             Assert.Matches("<p>1/\\d+</p>", first);
             Assert.Matches("<p>2/\\d+</p>", second);
             Assert.DoesNotContain($">新闻{Tag}_1</a>", first);
-            Assert.Contains("<h1>首页</h1>", P2.Fetch("/index.html"));
+            Assert.Contains("<h1>首页</h1>", Helpers.Fetch("/index.html"));
         }
 
         [Fact]
         public void DataView_ShowsTheTableOfTypedSql_BadSqlShowsTheError()
         {
             var b = Site.Admin();
-            var rows = P2.Sql(b, "SELECT ConfigKey, Value FROM yy_SiteSetting WHERE ConfigKey = 'watermark'");
+            var rows = Helpers.Sql(b, "SELECT ConfigKey, Value FROM yy_SiteSetting WHERE ConfigKey = 'watermark'");
             Assert.Equal(new[] { "watermark", "/Images/logo.png" }, rows.Single());
             Assert.Contains("<th>configkey</th>", b.Html.ToLowerInvariant());
 
             b.Submit("/Admin/Page/DataView.aspx", "Button1", new Dictionary<string, string> { ["HiddenField1"] = "SELECT * FROM yy_NoSuchTable" });
-            Assert.NotEqual("", P2.Error(b.Html));
+            Assert.NotEqual("", Helpers.Error(b.Html));
             Assert.Contains("yy_NoSuchTable", b.Html);
         }
 

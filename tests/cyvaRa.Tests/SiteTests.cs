@@ -73,17 +73,17 @@ namespace cyvaRa.Tests
         {
             var sink = new SmtpSink();
             var b = Site.Admin();
-            P2.Sql(b, "UPDATE yy_SiteSetting SET Value = '127.0.0.1' WHERE ConfigKey = 'MailUrl'");
-            P2.Sql(b, $"UPDATE yy_SiteSetting SET Value = '{sink.Port}' WHERE ConfigKey = 'MailPort'");
-            P2.Restart(b);
+            Helpers.Sql(b, "UPDATE yy_SiteSetting SET Value = '127.0.0.1' WHERE ConfigKey = 'MailUrl'");
+            Helpers.Sql(b, $"UPDATE yy_SiteSetting SET Value = '{sink.Port}' WHERE ConfigKey = 'MailPort'");
+            Helpers.Restart(b);
             return sink;
         });
     }
 
     public class SiteTests
     {
-        static readonly string Tag = P2.Tag;
-        static string E(string s) => P2.E(s);
+        static readonly string Tag = Helpers.Tag;
+        static string E(string s) => Helpers.E(s);
         static Dictionary<string, string> F(params string[] kv) => Enumerable.Range(0, kv.Length / 2).ToDictionary(i => kv[2 * i], i => kv[2 * i + 1]);
 
         [Fact]
@@ -91,29 +91,29 @@ namespace cyvaRa.Tests
         {
             var b = Site.Admin();
             string title = "广告" + Tag, href = "http://banner.example/item?id=" + Tag + "&from=banner";
-            b.Submit("/Admin/Site/Banners.aspx", "Button1", F("BannerTitle", title, "BannerHref", href), "FileUpload1", "a.png", P2.Png);
+            b.Submit("/Admin/Site/Banners.aspx", "Button1", F("BannerTitle", title, "BannerHref", href), "FileUpload1", "a.png", Helpers.Png);
             Assert.Contains("添加成功", b.Html);
             var row = Regex.Match(b.Get("/Admin/Site/Banners.aspx"), "<tr><td>(\\d+)</td><td><a href=\"([^\"]+)\"><img[^>]*></a></td><td>" + title + "</td>");
             Assert.True(row.Success, "the banner is listed");
             string path = row.Groups[2].Value;
             // EnabelWatermark is "true" after Install: the row names the watermarked copy (a GUID), not the upload
             Assert.Matches("^/Images/Banner/[0-9a-f-]{36}\\.png$", path);
-            byte[] img = P2.Bytes(path);
+            byte[] img = Helpers.Bytes(path);
             Assert.Equal(0x89, img[0]);
-            Assert.NotEqual(P2.Png, img);
-            var slide = XDocument.Load(new MemoryStream(P2.Bytes("/Images/Banner/config.xml"))).Descendants("slide").First();
+            Assert.NotEqual(Helpers.Png, img);
+            var slide = XDocument.Load(new MemoryStream(Helpers.Bytes("/Images/Banner/config.xml"))).Descendants("slide").First();
             Assert.Equal(path, slide.Element("url").Value);
             Assert.Equal(href, slide.Element("link").Value);
 
             Assert.DoesNotContain(title, b.Get("/Admin/Site/Banners.aspx?action=del&id=" + row.Groups[1].Value));
-            Assert.Null(P2.Bytes(path));
+            Assert.Null(Helpers.Bytes(path));
         }
 
         [Fact]
         public void Banners_EachCheckGivesItsMessage()
         {
             var b = Site.Admin();
-            string Post(Dictionary<string, string> f, string file) => P2.Error(b.Submit("/Admin/Site/Banners.aspx", "Button1", f, file == null ? null : "FileUpload1", file, file == null ? null : P2.Png));
+            string Post(Dictionary<string, string> f, string file) => Helpers.Error(b.Submit("/Admin/Site/Banners.aspx", "Button1", f, file == null ? null : "FileUpload1", file, file == null ? null : Helpers.Png));
             Assert.Equal("必须上传产品图片", Post(F("BannerTitle", "t", "BannerHref", "http://x.example/"), null));
             Assert.Equal("只能上传jpg、png、gif、jpeg格式的图片！", Post(F("BannerTitle", "t", "BannerHref", "http://x.example/"), "a.txt"));
             Assert.Equal("链接地址不能为空！", Post(F("BannerTitle", "t", "BannerHref", ""), "a.png"));
@@ -126,11 +126,11 @@ namespace cyvaRa.Tests
             var b = Site.Admin();
             string name = "上传平台" + Tag;
             Assert.Contains("您必须上传连接网站的LOGO", b.Submit("/Admin/Site/Platforms.aspx", "Button1", F("TextBox1", name, "TextBox2", "http://p.example/")));
-            b.Submit("/Admin/Site/Platforms.aspx", "Button1", F("TextBox1", name, "TextBox2", "http://p.example/"), "ImgUpload", "logo.png", P2.Png);
+            b.Submit("/Admin/Site/Platforms.aspx", "Button1", F("TextBox1", name, "TextBox2", "http://p.example/"), "ImgUpload", "logo.png", Helpers.Png);
             string id = Regex.Match(b.Get("/Admin/Site/Platforms.aspx"), "id=\"name(\\d+)\" value=\"" + name + "\"").Groups[1].Value;
             string img = Regex.Match(b.Html, "id=\"img" + id + "\" value=\"([^\"]*)\"").Groups[1].Value;
             Assert.Matches("^/Images/upload/\\d{4}-\\d\\d-\\d\\d/\\d+\\.png$", img);
-            Assert.Equal(P2.Png, P2.Bytes(img));
+            Assert.Equal(Helpers.Png, Helpers.Bytes(img));
 
             var entity = new { ID = long.Parse(id), Name = E(name + "改"), Link = E("http://p.example/?a=1&b=2"), Image = E(img), Remark = E("备注"), JSSDK = E("") };
             Assert.Equal("1", b.Service("Platform_Update", new { entity }));
@@ -160,15 +160,15 @@ namespace cyvaRa.Tests
         {
             var b = Site.Admin();
             string name = "友链" + Tag;
-            Assert.Equal("显示位置必须为数字！", P2.Error(b.Submit("/Admin/FriendLink/Default.aspx", "Button2", F("TextBox1", name, "TextBox2", "http://f.example/", "TextBox3", "x"), "ImgUpload", "f.png", P2.Png)));
-            Assert.Equal("必须上传网站图片", P2.Error(b.Submit("/Admin/FriendLink/Default.aspx", "Button2", F("TextBox1", name, "TextBox2", "http://f.example/", "TextBox3", "-1"))));
-            b.Submit("/Admin/FriendLink/Default.aspx", "Button2", F("TextBox1", name, "TextBox2", "http://f.example/", "TextBox3", "-1"), "ImgUpload", "f.png", P2.Png);
+            Assert.Equal("显示位置必须为数字！", Helpers.Error(b.Submit("/Admin/FriendLink/Default.aspx", "Button2", F("TextBox1", name, "TextBox2", "http://f.example/", "TextBox3", "x"), "ImgUpload", "f.png", Helpers.Png)));
+            Assert.Equal("必须上传网站图片", Helpers.Error(b.Submit("/Admin/FriendLink/Default.aspx", "Button2", F("TextBox1", name, "TextBox2", "http://f.example/", "TextBox3", "-1"))));
+            b.Submit("/Admin/FriendLink/Default.aspx", "Button2", F("TextBox1", name, "TextBox2", "http://f.example/", "TextBox3", "-1"), "ImgUpload", "f.png", Helpers.Png);
             var row = Regex.Match(b.Get("/Admin/FriendLink/Default.aspx"), "<tr><td>(\\d+)</td><td><img src=\"([^\"]+)\"[^>]*></td><td>" + name + "</td>.*?<td>(-?\\d+)</td>");
             Assert.True(row.Success, "the link is listed");
             Assert.Equal(row.Groups[1].Value, row.Groups[3].Value); // a show index of -1 becomes the ID
-            Assert.Equal(P2.Png, P2.Bytes(row.Groups[2].Value));
+            Assert.Equal(Helpers.Png, Helpers.Bytes(row.Groups[2].Value));
             Assert.DoesNotContain(name, b.Get("/Admin/FriendLink/Default.aspx?action=del&id=" + row.Groups[1].Value));
-            Assert.Null(P2.Bytes(row.Groups[2].Value));
+            Assert.Null(Helpers.Bytes(row.Groups[2].Value));
         }
 
         [Fact]
@@ -206,7 +206,7 @@ namespace cyvaRa.Tests
                 while (true)
                 {
                     var c = listener.GetContext();
-                    byte[] body = P2.Bytes(c.Request.Url.AbsolutePath);
+                    byte[] body = Helpers.Bytes(c.Request.Url.AbsolutePath);
                     c.Response.StatusCode = body == null ? 404 : 200;
                     c.Response.ContentType = "image/png";
                     c.Response.OutputStream.Write(body ?? new byte[0]);
@@ -234,7 +234,7 @@ namespace cyvaRa.Tests
             string answer = http.GetStringAsync("/getRemoteImage.ashx?upfile=" + E(remote + "/Images/logo.png")).Result;
             string url = Regex.Match(answer, "url:'([^']*)'").Groups[1].Value;
             Assert.Matches("^/Images/upload/\\d{4}-\\d\\d-\\d\\d/[0-9a-f-]{36}\\.png$", url);
-            Assert.Equal(0x89, P2.Bytes(url)[0]);
+            Assert.Equal(0x89, Helpers.Bytes(url)[0]);
             Assert.Contains(url + "ue_separate_ue", http.GetStringAsync("/imageManager.ashx?action=get").Result);
             // the same image through the loopback address is not fetched
             Assert.Contains("url:'error!'", http.GetStringAsync("/getRemoteImage.ashx?upfile=" + E(Browser.Base + "/Images/logo.png")).Result);
@@ -247,7 +247,7 @@ namespace cyvaRa.Tests
             Assert.Equal("error!", urls[1]);
             Assert.Equal("error!", urls[2]);
             Assert.Contains("tip:'远程图片抓取失败！'", answer);
-            int Width(string u) => BinaryPrimitives.ReadInt32BigEndian(P2.Bytes(u).AsSpan(16));
+            int Width(string u) => BinaryPrimitives.ReadInt32BigEndian(Helpers.Bytes(u).AsSpan(16));
             Assert.Equal(Width("/Images/logo.png"), Width(urls[0]));
             Assert.Equal(4, Width(urls[3]));
 
